@@ -18,7 +18,7 @@ namespace EvraNex;
 // owner/epoch bound requests and session preparation.
 internal sealed partial class CastingApi
 {
-    private const string Base = "https://api.castingservice.example/api";
+    private const string Base = CastingEnvironment.ApiBase;
     private readonly HttpClient http;
     private readonly Func<string, bool, Task> validateFile;
     private readonly Func<string, string, Vault?, Task> thumbnail;
@@ -114,7 +114,7 @@ internal sealed partial class CastingApi
         using var request = new HttpRequestMessage(new HttpMethod(method), Address(path));
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         // Only the two WebAuthn calls carry this Origin header.
-        if (path is "/webauthn/authenticate/begin" or "/webauthn/authenticate/complete") request.Headers.Add("Origin", "https://app.castingservice.example");
+        if (path is "/webauthn/authenticate/begin" or "/webauthn/authenticate/complete") request.Headers.Add("Origin", CastingEnvironment.WebOrigin);
         // Anonymous calls never send the bearer, so /auth/refresh does not carry an expired access
         // token.
         if (!anonymous && access is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", access);
@@ -155,7 +155,7 @@ internal sealed partial class CastingApi
     }
 
     // Organization logos are best-effort and do not weaken account/production admission.
-    public async Task<(string id, Profile profile, List<Production> productions)> Admit()
+    public async Task<(string owner, Profile profile, List<Production> productions)> Admit()
     {
         int epoch = Epoch;
         var account = await Request("/auth/me");
@@ -207,7 +207,7 @@ internal sealed partial class CastingApi
         if (epoch != Epoch) throw new InvalidOperationException("The signed-in account changed.");
         var item = new Production(id, Node.Text(row, "name"), Node.Text(row["organization"], "name"), canEdit);
         // A logo failure yields null and never rejects the production.
-        item.OrganizationLogo = await Photo(Node.Text(row["organization"], "logo"), id);
+        item = item with { OrganizationLogo = await Photo(Node.Text(row["organization"], "logo"), id) };
         if (epoch != Epoch) throw new InvalidOperationException("The signed-in account changed.");
         return item;
     }
@@ -348,12 +348,55 @@ internal sealed partial class CastingApi
         finally { if (!committed) foreach (var file in downloaded) vault!.RemoveMedia(file); }
     }
 
+    // Fetches one saved script or recording into the vault root, checks it, encrypts it and
+    // returns the saved file's extension. The plain copy never outlives the call.
+    private async Task<string> Download(string raw, string production, Vault vault, string id, bool video)
+    {
+        int epoch = Epoch;
+        var address = AssetPolicy.Address(raw, new Uri(Base));
+        string? path = null;
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Get, address);
+            if (AssetPolicy.Authenticates(address, new Uri(Base))) { request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", access); request.Headers.Add("x-production-id", production); }
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(session.Token);
+            // A recording may take up to 30 minutes and 4 GiB, a script 2 minutes and 256 MiB.
+            timeout.CancelAfter(video ? TimeSpan.FromMinutes(30) : TimeSpan.FromMinutes(2));
+            long limit = video ? 4L << 30 : 256L << 20;
+            using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
+            if (epoch != Epoch) throw new InvalidOperationException("The signed-in account changed.");
+            if (!response.IsSuccessStatusCode) throw new ApiException((int)response.StatusCode, $"A saved file could not be downloaded ({(int)response.StatusCode}).");
+            if (response.Content.Headers.ContentLength > limit) throw new InvalidDataException("A saved file is too large to keep on this device.");
+            // Windows reads a file's media details by its extension, so the plain copy carries it.
+            string extension = !video ? "pdf" : response.Content.Headers.ContentType?.MediaType == "video/quicktime" ? "mov" : "mp4";
+            path = Path.Combine(vault.Root, $"download-{Guid.NewGuid()}.{extension}");
+            await using (var input = await response.Content.ReadAsStreamAsync(timeout.Token))
+            await using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20, FileOptions.Asynchronous))
+            {
+                var buffer = new byte[1 << 20];
+                int read;
+                while ((read = await input.ReadAsync(buffer, timeout.Token)) > 0)
+                {
+                    if (output.Length + read > limit) throw new InvalidDataException("A saved file is too large to keep on this device.");
+                    await output.WriteAsync(buffer.AsMemory(0, read), timeout.Token);
+                }
+            }
+            if (epoch != Epoch) throw new InvalidOperationException("The signed-in account changed.");
+            await validateFile(path, video);
+            await Task.Run(() => vault.EncryptMedia(path, id));
+            if (video && thumbnail is not null) try { await thumbnail(path, id, vault); } catch { }
+            if (epoch != Epoch) throw new InvalidOperationException("The signed-in account changed.");
+            return extension;
+        }
+        finally { if (path is not null && File.Exists(path)) File.Delete(path); }
+    }
+
     public async Task<List<ResolutionChoice>> ResolutionChoices(Operation op, Workspace workspace)
     {
         // The client's Owner, the operation's owner and the workspace owner must all match, and
         // only feedback operations qualify.
         if (Owner != workspace.OwnerId || op.OwnerId != workspace.OwnerId || op.Kind != "feedback") throw new InvalidOperationException("This item belongs to another account.");
-        workspace.Authorize(op.ProductionId, needEdit:true);
+        workspace.Authorize(op.ProductionId, edit:true);
         var evaluation = workspace.Evaluations.Single(e => e.Id == op.EntityId);
         var current = Node.Unwrap(await Request("/auditions/" + Uri.EscapeDataString(op.AuditionId), op.ProductionId));
         // A completed write whose response is lost receives its durable identity from this owner-read-only,
@@ -368,7 +411,7 @@ internal sealed partial class CastingApi
     {
         // Rehearsal workspaces never write to the service.
         if (workspace.Rehearsal || Owner != workspace.OwnerId || op.OwnerId != workspace.OwnerId) throw new InvalidOperationException("This work belongs to another account.");
-        workspace.Authorize(op.ProductionId, needEdit:true);
+        workspace.Authorize(op.ProductionId, edit:true);
         string endpoint = "/auditions/" + Uri.EscapeDataString(op.AuditionId);
         var data = Node.Unwrap(await Request(endpoint, op.ProductionId));
         // The fetched audition must be the one the operation names before anything is sent.

@@ -348,6 +348,36 @@ sealed class CastingStore
         Notify();
     }
 
+    /// <summary>
+    /// Selects a production with its first saved day, or today, and loads its dates. False when
+    /// this account cannot open it.
+    /// </summary>
+    public async Task<bool> OpenProduction(string id)
+    {
+        try { Workspace.Authorize(id); }
+        catch (Exception e) { Fail(e); return false; }
+        ProductionId = id; PersonId = null; TakeId = null; Comparison.Clear();
+        Date = Workspace.Days.FirstOrDefault(d => d.ProductionId == id)?.Date ?? Workspace.DateKey;
+        Notify(); await LoadDates();
+        return Workspace != null;
+    }
+
+    public void LoadSession(DateOnly date)
+    {
+        Date = date.ToString("yyyy-MM-dd"); PersonId = null; TakeId = null; Comparison.Clear(); Notify();
+    }
+
+    /// <summary>
+    /// Saves the selected (or given) day through Prepare, or with refresh off fetches nothing, and
+    /// tells whether that day is prepared on this device.
+    /// </summary>
+    public async Task<bool> PrepareSession(DateOnly? date = null, bool refresh = true)
+    {
+        if (date is { } day) LoadSession(day);
+        if (refresh) await Prepare();
+        return Day?.PreparedAt is not null;
+    }
+
     public async Task Prepare()
     {
         if (Rehearsal) { Notice = "The rehearsal session is already saved locally."; Notify(); return; }
@@ -388,6 +418,31 @@ sealed class CastingStore
     {
         try { Transaction(w => w.ApplyAction(kind, ProductionId, person.Id, Date)); Notice = $"{person.Name} · saved on this device"; Notify(); _ = LiveRoomTick(); return true; }
         catch (Exception e) { Fail(e); return false; }
+    }
+
+    public sealed record ReminderOutcome(bool Attempted, Person[] Failed);
+
+    /// <summary>
+    /// One request per talent, so one refusal does not stop the others; a rehearsal sends nothing.
+    /// </summary>
+    public async Task<ReminderOutcome> SendCheckInReminders(CheckInContext context, Person[] people, bool email, bool sms, Microsoft.UI.Xaml.Controls.TextBlock result)
+    {
+        try { context.Validate(Workspace, ProductionId, Date); }
+        catch (Exception e) { result.Text = e.Message; return new(false, people); }
+        if (Rehearsal) { result.Text = "Local rehearsal · no messages are sent."; return new(false, []); }
+        var failed = new List<Person>();
+        foreach (var person in people)
+        {
+            try { await Api.Request($"/session-sheets/checkin-reminder/{Uri.EscapeDataString(person.Id)}", context.ProductionId, "POST", new { email, sms }); }
+            catch (Exception e)
+            {
+                failed.Add(person);
+                if (e is ApiException { Status: 401 or 403 }) { Fail(e); failed.AddRange(people.Except(failed)); break; }
+            }
+        }
+        result.Text = failed.Count == 0 ? $"Reminders sent to {people.Length} talent."
+            : $"Sent to {people.Length - failed.Count} of {people.Length} talent. Not sent: {string.Join(", ", failed.Select(p => p.Name))}.";
+        return new(true, [.. failed]);
     }
 
     public void SaveEvaluation(Person person, int rating, string notes, string recommendation, List<string> strengths)

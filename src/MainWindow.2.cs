@@ -17,6 +17,20 @@ namespace EvraNex;
 
 public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
 {
+    /// <summary>
+    /// The menu, in the order of Render's group headers: WORKSPACE from 0, REVIEW from 4, ROOM
+    /// TOOLS from 9, and after the separator at 13 the end of the day. Icons pairs with Routes.
+    /// </summary>
+    static readonly string[] Routes = ["Today", "Productions", "Sessions", "Session room", "Talent", "Recordings", "Compare", "Selects", "Reports",
+        "Check-in sheet", "Script reader", "Lobby board", "Self check-in", "Wrap", "Sync & storage", "My profile"];
+    static readonly Symbol[] Icons = [Symbol.Home, Symbol.Library, Symbol.Calendar, Symbol.People, Symbol.ContactInfo, Symbol.Video, Symbol.TwoPage, Symbol.Favorite, Symbol.Document,
+        Symbol.List, Symbol.Page, Symbol.SlideShow, Symbol.Scan, Symbol.Flag, Symbol.Sync, Symbol.Contact];
+
+    static readonly SolidColorBrush Ink = new(Color.FromArgb(255, 14, 23, 43));
+    static readonly SolidColorBrush Muted = new(Color.FromArgb(255, 96, 104, 112));
+    static readonly SolidColorBrush Accent = new(Color.FromArgb(255, 23, 168, 145));
+    static readonly SolidColorBrush Green = new(Color.FromArgb(255, 43, 107, 89));
+
     void Render()
     {
         CheckReader();
@@ -325,6 +339,23 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     }
 
     static Border Avatar(Person p, double size = 42) => Portrait(p.PhotoData, p.Initials, p.Name, size);
+
+    /// <summary>
+    /// A round picture, or the initials on a tint when there is none; screen readers hear the name.
+    /// </summary>
+    static Border Portrait(byte[]? data, string initials, string name, double size)
+    {
+        var portrait = new Border { Width = size, Height = size, CornerRadius = new(size / 2), Background = new SolidColorBrush(Color.FromArgb(40, 23, 168, 145)), VerticalAlignment = VerticalAlignment.Center };
+        AutomationProperties.SetName(portrait, name);
+        if (data is { Length: > 0 })
+        {
+            var image = new Image { Width = size, Height = size, Stretch = Stretch.UniformToFill };
+            ShowImage(image, data);
+            portrait.Child = image;
+        }
+        else portrait.Child = new TextBlock { Text = initials, FontSize = size * .38, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, Foreground = Accent, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        return portrait;
+    }
 
     /// <summary>
     /// Unparseable or null times show a dash instead of failing.

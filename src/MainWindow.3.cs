@@ -10,6 +10,7 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Navigation;
 using EvraNex.Core;
@@ -71,12 +72,65 @@ public sealed partial class MainWindow : Window
             // People already checked in are left out, so nobody can check in twice from the kiosk.
             // People marked in the room still match. At most eight results are shown.
             foreach (var person in store.People.Where(p => p.IsOnRoster && p.Arrival != "Checked in" && p.PublicName.Contains(search.Text, StringComparison.OrdinalIgnoreCase)).Take(8))
-                matches.Children.Add(Button(person.PublicName, () => { store.CheckIn(person.Id); Render(toast: $"Welcome, {person.PublicName}."); }, false, store.CanEdit && store.Day is { PreparedAt: not null }));
+                matches.Children.Add(Button(person.PublicName, async () => { if (store.Act("checkIn", person)) await new ContentDialog { XamlRoot = root.XamlRoot, Title = $"Welcome, {person.PublicName}.", Content = "You’re checked in. Please wait until a member of the casting team calls you.", CloseButtonText = "Done" }.ShowAsync(); }, false, store.CanEdit && store.Day is { PreparedAt: not null }));
         };
         page.Children.Add(Label("Your private details, evaluations, and recordings are not shown here.", 13, false, Muted));
         // As in the lobby, this appears only when no public display is active.
         if (store.Workspace?.PublicDisplay == null) page.Children.Add(Button("Start locked self check-in", () => StartPublicDisplay("kiosk"), true, true));
     }
+    /// <summary>
+    /// What the reader window was opened for; sides are private to that owner, production and
+    /// talent.
+    /// </summary>
+    sealed record ReaderContext(string OwnerId, string ProductionId, string PersonId);
+
+    private void OpenReader()
+    {
+        if (store.Workspace is null || store.Person is not { } person) return;
+        var sides = V(Label(person.Name, 30, true), Label(person.Role, 18, false, Muted), Label(person.Sides.Length > 0 ? person.Sides : "No sides were saved for this talent.", 34));
+        sides.Margin = new Thickness(56);
+        readerContext = new(store.Workspace.OwnerId, store.ProductionId, person.Id);
+        // A second press reuses the open reader and brings it forward with the current talent.
+        if (readerWindow is null)
+        {
+            var window = readerWindow = new Window { Title = "Script reader · LANNETEC Casting" };
+            window.Closed += (_, _) => { if (readerWindow == window) { readerWindow = null; readerContext = null; } };
+        }
+        readerWindow.Content = new ScrollViewer { Content = sides, Background = new SolidColorBrush(Colors.White), RequestedTheme = ElementTheme.Light };
+        readerWindow.Activate();
+    }
+
+    /// <summary>
+    /// Sides leave the screen as soon as the workspace, a public display or the open talent no
+    /// longer matches the reader.
+    /// </summary>
+    private void CheckReader()
+    {
+        if (readerWindow is not null && (store.Workspace is not { PublicDisplay: null } workspace || readerContext != new ReaderContext(workspace.OwnerId, store.ProductionId, store.PersonId)))
+            CloseReader();
+    }
+
+    private void CloseReader()
+    {
+        var window = readerWindow;
+        readerWindow = null; readerContext = null;
+        window?.Close();
+    }
+
+    private Grid SignInArtwork()
+    {
+        var mark = CastingMark(150);
+        mark.HorizontalAlignment = HorizontalAlignment.Center;
+        var copy = V(mark, Label("Every audition, ready before you walk in the room.", 26, true, new SolidColorBrush(Colors.White)));
+        copy.MaxWidth = 420; copy.VerticalAlignment = VerticalAlignment.Center;
+        var panel = new Grid { Background = Ink, Children = { copy } };
+        // The mark breathes slowly, and stops when Windows asks for fewer animations.
+        var breathe = new DoubleAnimation { From = .55, To = 1, Duration = TimeSpan.FromSeconds(3), AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever };
+        Storyboard.SetTarget(breathe, mark); Storyboard.SetTargetProperty(breathe, "Opacity");
+        AnimateWhileAllowed(panel, new Storyboard { Children = { breathe } });
+        return panel;
+    }
+
     private Microsoft.UI.Xaml.UIElement SignIn()
     {
         var layout = new Grid();
@@ -98,8 +152,8 @@ public sealed partial class MainWindow : Window
             // The address is trimmed before it is stored and sent, so stray spaces from pasting
             // don't change the account being signed in.
             signInEmail = email.Text.Trim();
-            if (store.Challenge == null) await store.SignIn(signInEmail, password.Password);
-            else await store.VerifyTotp(signInEmail, code.Text, trustDevice: true);
+            if (store.Challenge == null) await store.SignIn(signInEmail, password.Password, "");
+            else await store.SignIn(signInEmail, "", code.Text);
         }, true, false);
         // Recomputes the button caption from the challenge, busy and email-mode state. It is
         // called once right away and again on every input change, so the caption never lags the
@@ -121,11 +175,11 @@ public sealed partial class MainWindow : Window
         if (store.Challenge == null)
         {
             var methods = V(); methods.Spacing = 10;
-            methods.Children.Add(ProviderButton("Continue with Google", async () => await store.SignInWithGoogle(signIn: true)));
+            methods.Children.Add(ProviderButton("Continue with Google", async () => await store.SignInWithBrowser("google")));
             // The Email tile turns on email mode and re-renders before focusing the address box.
-            methods.Children.Add(Columns((ProviderButton("Passkey", async () => await store.SignInWithPasskey(signIn: true), Symbol.Permissions, false), 1), (ProviderButton("Email", async () => { useEmail = true; Render(); email.Focus(FocusState.Programmatic); }, Symbol.Mail, false), 1)));
+            methods.Children.Add(Columns((ProviderButton("Passkey", async () => await store.SignInWithPasskey(proof => NativePasskey.Open(WinRT.Interop.WindowNative.GetWindowHandle(this), proof)), Symbol.Permissions, false), 1), (ProviderButton("Email", async () => { useEmail = true; Render(); email.Focus(FocusState.Programmatic); }, Symbol.Mail, false), 1)));
             panel.Children.Add(methods);
-            if (store.PasskeyWaiting) panel.Children.Add(Card(V(Label("Complete sign-in in Windows Security", 14, true), Label("Use Windows Hello, a security key, or another device offered by the system prompt.", 12, false, Muted), Button("Cancel passkey", () => store.CancelPasskeySignIn(), false, true))));
+            if (store.PasskeyWaiting) panel.Children.Add(Card(V(Label("Complete sign-in in Windows Security", 14, true), Label("Use Windows Hello, a security key, or another device offered by the system prompt.", 12, false, Muted), Button("Cancel passkey", () => { store.CancelPasskey(); NativePasskey.Cancel(); }, false, true))));
             if (store.BrowserMethod != null)
             {
                 var waiting = V(Label("Complete sign-in in your browser", 14, true), Label("Allow the browser to open LANNETEC Casting when prompted. Keep sign-in in Windows when using Parallels.", 12, false, Muted), Button("Cancel sign-in", store.CancelBrowserSignIn, false, true));
@@ -134,23 +188,23 @@ public sealed partial class MainWindow : Window
             if (useEmail)
             {
                 panel.Children.Add(email); panel.Children.Add(password);
-                var forgot = new HyperlinkButton { Content = "Forgot password?", NavigateUri = new Uri("https://app.castingdesk.example/forgot-password"), HorizontalAlignment = HorizontalAlignment.Right, IsEnabled = !store.Busy, Padding = new Thickness(0) };
+                var forgot = new HyperlinkButton { Content = "Forgot password?", NavigateUri = new Uri(CastingEnvironment.WebOrigin + "/forgot-password"), HorizontalAlignment = HorizontalAlignment.Right, IsEnabled = !store.Busy, Padding = new Thickness(0) };
                 panel.Children.Add(forgot); panel.Children.Add(submit);
                 // Focus is deferred until the box is loaded, because a control that isn't in the
                 // tree yet can't take focus.
                 email.Loaded += (_, _) => email.Focus(FocusState.Programmatic);
             }
             var divider = H(new Border { Height = 1, Width = 34, Background = Muted }, Label("MORE WAYS TO CONNECT", 10, false, Muted), new Border { Height = 1, Width = 34, Background = Muted }); divider.HorizontalAlignment = HorizontalAlignment.Center; panel.Children.Add(divider);
-            panel.Children.Add(ProviderButton("Organization SSO", async () => await store.SignInWithOrganizationSso(), Symbol.People, false));
+            panel.Children.Add(ProviderButton("Organization SSO", async () => await store.SignInWithBrowser("sso"), Symbol.People, false));
             var passkeyBrowser = new HyperlinkButton { Content = "Passkey in browser", IsEnabled = !store.Busy, Padding = new Thickness(0) };
-            passkeyBrowser.Click += async (_, _) => await store.SignInWithBrowser(Lannetec.Branding.WebPasskeyMethod);
+            passkeyBrowser.Click += async (_, _) => await store.SignInWithBrowser("passkey");
             panel.Children.Add(passkeyBrowser);
         }
         else { panel.Children.Add(code); panel.Children.Add(submit); panel.Children.Add(Button("Use another sign-in method", store.RestartSignIn, false, !store.Busy)); }
         // A polite live region lets screen readers announce each status change without
         // interrupting the reader.
         if (store.Busy && store.SignInStatus is { } signInStatus) { var status = Label(signInStatus, 14, true); AutomationProperties.SetLiveSetting(status, Microsoft.UI.Xaml.Automation.Peers.AutomationLiveSetting.Polite); panel.Children.Add(H(new ProgressRing { IsActive = true, Width = 20, Height = 20 }, status)); }
-        var trial = V(Label("Prepare online. Cast anywhere.", 14, true), Label("Save your sessions while connected, then record and review your prepared day offline.", 12, false, Muted)); var local = new HyperlinkButton { Content = "Explore a local rehearsal  →", Padding = new Thickness(0), IsEnabled = !store.Busy && !store.Recording }; local.Click += async (_, _) => await store.LoadDemoAsync(); trial.Children.Add(local); trial.Children.Add(Label("Fictional data · stays on this PC", 11, false, Muted)); panel.Children.Add(trial);
+        var trial = V(Label("Prepare online. Cast anywhere.", 14, true), Label("Save your sessions while connected, then record and review your prepared day offline.", 12, false, Muted)); var local = new HyperlinkButton { Content = "Explore a local rehearsal  →", Padding = new Thickness(0), IsEnabled = !store.Busy && !store.Recording }; local.Click += async (_, _) => await store.OpenRehearsal(); trial.Children.Add(local); trial.Children.Add(Label("Fictional data · stays on this PC", 11, false, Muted)); panel.Children.Add(trial);
         panel.Children.Add(Label("LANNETEC", 10, false, Muted));
         // Layout by width. At 940 or more, the artwork sits in column 0 beside the 470-wide form.
         // From 680 to 939 it spans both columns behind the form. Below 680 it is collapsed so the

@@ -5,16 +5,45 @@ using Windows.Storage;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
 using EvraNex.Core;
 namespace EvraNex;
 
 public partial class MainWindow
 {
+    const Symbol IconOpen = Symbol.OpenFile, IconFlag = Symbol.Flag, IconSave = Symbol.Save, IconExport = Symbol.Share, IconList = Symbol.List;
+
+    static UIElement Shell(string title, UIElement body) => Card(V(Label(title, 23, bold: true), body));
+
+    static T Set<T>(T element, int column) where T : FrameworkElement
+    {
+        Grid.SetColumn(element, column);
+        return element;
+    }
+
+    Button Action(string label, Symbol icon, Action action) =>
+        Action(label, icon, () => { action(); return Task.CompletedTask; });
+
     /// <summary>
-    /// Move stays disabled until a talent is picked, so the cast to Person after Primary always has
-    /// a selection to work with.
+    /// A Button with its icon beside the label; the label stays its accessible name.
     /// </summary>
-    async void MoveTake(Take t){var c=new ComboBox{Width=320,DisplayMemberPath="Name",ItemsSource=store.Workspace.People.OrderBy(p=>p.Name).ToArray()};var d=new ContentDialog{XamlRoot=Content.XamlRoot,Title="Move recording",Content=new StackPanel{Spacing=12,Children={new TextBlock{Text="Select the talent to move this take to.",TextWrapping=TextWrapping.Wrap},c}},PrimaryButtonText="Move",SecondaryButtonText="Cancel",IsPrimaryButtonEnabled=false,DefaultButton=ContentDialogButton.Primary};c.SelectionChanged+=(a,b)=>d.IsPrimaryButtonEnabled=c.SelectedItem is not null;if(await d.ShowAsync()==ContentDialogResult.Primary)await store.MoveTake(t.Id,((Person)c.SelectedItem).Id);}
+    Button Action(string label, Symbol icon, Func<Task> action)
+    {
+        var button = Button(label, action);
+        button.Content = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { new SymbolIcon(icon), Label(label, 13) } };
+        AutomationProperties.SetName(button, label);
+        return button;
+    }
+
+    /// <summary>
+    /// "#RRGGBB", "#AARRGGBB" or a named colour such as "White".
+    /// </summary>
+    static SolidColorBrush Solid(string text)
+    {
+        if (!text.StartsWith('#')) return new((Windows.UI.Color)typeof(Microsoft.UI.Colors).GetProperty(text)!.GetValue(null)!);
+        uint value = Convert.ToUInt32(text[1..], 16) | (text.Length == 7 ? 0xFF000000 : 0);
+        return new(Windows.UI.Color.FromArgb((byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value));
+    }
 
     UIElement ProductionRow(Production production)
     {
@@ -146,7 +175,7 @@ public partial class MainWindow
         // The controls read playback lazily through this delegate because it is still null when
         // the pane is built; the controls stay disabled until Ready, so it is only dereferenced
         // once set.
-        return new StackPanel { Spacing = 12, Children = { Label($"{take.TalentName} · Take {take.Number}", 14, true, null), video, Controls(() => playback!), tools } };
+        return new StackPanel { Spacing = 12, Children = { Label($"{take.TalentName} · Take {take.Number}", 14, true, null), video, ReviewControls(() => playback!), tools } };
     }
 
     UIElement CompareReview()
@@ -214,7 +243,7 @@ public partial class MainWindow
         return button;
     }
 
-    StackPanel Controls(Func<ReviewPlayback> current)
+    StackPanel ReviewControls(Func<ReviewPlayback> current)
     {
         var speed = new ComboBox { Width = 90, Height = 40, Foreground = Solid("White"), Background = Solid("#22313177"), BorderBrush = Solid("#17A891"), BorderThickness = new(1) };
         foreach (var value in new[] { 0.5, 0.75, 1.0, 1.25, 1.5 }) speed.Items.Add(new ComboBoxItem { Content = value + "x", Tag = value });

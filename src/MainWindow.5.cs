@@ -24,7 +24,7 @@ public sealed partial class MainWindow : Window
             // Each picker leaves out the take shown on the other side, so both sides can never
             // hold the same take.
             foreach (Take take in takes.Where(t => t.Id != other.Id))
-                picker.Items.Add(new ComboBoxItem { Content = take.PublicName, Tag = take.Id });
+                picker.Items.Add(new ComboBoxItem { Content = $"{take.TalentName} · Take {take.Number}", Tag = take.Id });
             // The selection is set before the handler is attached, so this initial choice does not
             // trigger a re-render.
             picker.SelectedItem = picker.Items.OfType<ComboBoxItem>().FirstOrDefault(i => (string)i.Tag == selected.Id);
@@ -50,7 +50,7 @@ public sealed partial class MainWindow : Window
         return pickers;
     }
 
-    void KioskScreen()
+    void KioskScreen(StackPanel content)
     {
         content.Children.Add(Label("Check in", 30, true));
         var search = new TextBox { PlaceholderText = "Type your name" };
@@ -92,130 +92,20 @@ public sealed partial class MainWindow : Window
         content.Children.Add(Button("Open kiosk display", () => StartPublicDisplay("kiosk")));
     }
 
-    Border CreateSignIn()
+    Button ProviderButton(string title, Func<Task> action, Symbol? symbol = null, bool google = true)
     {
-        var artwork = new Border { Background = new SolidColorBrush(Ink), Child = ProjectLogo() };
-        var form = new StackPanel { MaxWidth = 360, Spacing = 16, VerticalAlignment = VerticalAlignment.Center };
-        form.Children.Add(Label("LANNETEC Casting", 34, true));
-        form.Children.Add(Label("Sign in to run your productions.", 15, false, Muted));
-        var email = new TextBox { PlaceholderText = "Email address" };
-        var password = new PasswordBox { PlaceholderText = "Password" };
-        var code = new TextBox { PlaceholderText = "Authentication code" };
-        var error = new TextBlock { Foreground = new SolidColorBrush(Red), Visibility = Visibility.Collapsed };
-        Button submit = Button("Sign in", SubmitSignIn);
-        void ValidateSignInFields()
-        {
-            // While a challenge is pending, only a non-blank code is required. Otherwise the email
-            // form must be showing, with a non-blank email and a non-empty password.
-            submit.IsEnabled = !store.Busy && (store.Challenge is null
-                ? useEmail && !string.IsNullOrWhiteSpace(email.Text) && password.Password.Length > 0
-                : !string.IsNullOrWhiteSpace(code.Text));
-        }
-
-        async Task SubmitSignIn()
-        {
-            if (store.Busy) return;
-            // The values are copied and the boxes cleared before the await, so the password and
-            // code do not stay on screen during sign-in. Clearing also re-runs validation, which
-            // disables submit.
-            string typedPassword = password.Password;
-            string typedCode = code.Text.Trim();
-            password.Password = "";
-            code.Text = "";
-            await store.SignIn(email.Text, typedPassword, typedCode);
-        }
-
-        Button FirstPartyButton(string title, Func<Task> action, Symbol? symbol = null, bool google = false)
-        {
-            Button button = Button(title, action, primary: false, !store.Busy);
-            button.HorizontalAlignment = HorizontalAlignment.Stretch;
-            button.MinHeight = 46;
-            button.Background = new SolidColorBrush(Colors.White);
-            var content = H();
-            content.Spacing = 10;
-            if (google) content.Children.Add(BrandImage("GoogleG", 19));
-            if (symbol is not null) content.Children.Add(new SymbolIcon(symbol.Value) { Width = 18, Height = 18 });
-            content.Children.Add(Label(title, 13, true, Ink));
-            button.Content = content;
-            AutomationProperties.SetName(button, title);
-            return button;
-        }
-
-        // The typed email is kept in a field outside this control as well as being checked.
-        email.TextChanged += (_, _) => signInEmail = email.Text;
-        email.TextChanged += (_, _) => ValidateSignInFields();
-        password.PasswordChanged += (_, _) => ValidateSignInFields();
-        code.TextChanged += (_, _) => ValidateSignInFields();
-        async void SubmitFromKeyboard(object sender, KeyRoutedEventArgs e)
-        {
-            // Enter follows the same enable rule as the button, so it cannot submit incomplete
-            // fields or submit while busy.
-            if (e.Key == Windows.System.VirtualKey.Enter && submit.IsEnabled)
-            {
-                e.Handled = true;
-                await SubmitSignIn();
-            }
-        }
-
-        // The caption reflects Busy at the moment the form is built.
-        submit.Content = store.Busy
-            ? Localized.Instance.Get("Auth.validating", "Checking access…")
-            : Localized.Instance.Get("Auth.signIn", "Sign in");
-        form.KeyDown += SubmitFromKeyboard;
-        Task SignInWithGoogle() => store.SignInWithBrowser("google");
-
-        Task SignInWithPasskey() => store.SignInWithPasskey(proof =>
-            NativePasskey.Open(WinRT.Interop.WindowNative.GetWindowHandle(this), proof));
-        form.Children.Add(Label("Official team sign-in", 12, true, Teal));
-        form.Children.Add(FirstPartyButton(
-            Localized.Instance.Get("Auth.continueGoogle", "Continue with Google"),
-            SignInWithGoogle, google: true));
-        form.Children.Add(FirstPartyButton(
-            Localized.Instance.Get("Auth.signInPasskey", "Sign in with passkey"),
-            SignInWithPasskey, Symbol.Permissions));
-        form.Children.Add(Button(useEmail
-            ? Localized.Instance.Get("Auth.hidePassword", "Hide email and password")
-            : Localized.Instance.Get("Auth.continueEmail", "Continue with email"), () => { useEmail = !useEmail; Render(); return Task.CompletedTask; }));
-        if (useEmail) { form.Children.Add(email); form.Children.Add(password); }
-        if (store.Challenge is not null)
-        {
-            form.Children.Add(Label(store.Challenge.Message, 15));
-            form.Children.Add(code);
-            // Both the store's pending passkey attempt and any native passkey prompt are
-            // cancelled.
-            if (store.Challenge.CanUsePasskey) form.Children.Add(Button("Use a passkey instead", () => { store.CancelPasskey(); NativePasskey.Cancel(); return Task.CompletedTask; }));
-        }
-        form.Children.Add(error);
-        form.Children.Add(submit);
-        var help = new Button { Content = "Need help signing in?" };
-        help.Click += (_, _) => { if (!store.Busy) email.Focus(FocusState.Programmatic); };
-        form.Children.Add(help);
-        form.Children.Add(Button("Continue with official sign-in", () => store.SignInWithBrowser("sso")));
-        form.Children.Add(Label("LANNETEC Casting secures the rehearsal with its signed in identity.", 11));
-        var passkey = new Button { Content = "A passkey prompt appeared before this window opened" };
-        passkey.Click += async (_, _) => await store.SignInWithBrowser("passkey");
-        form.Children.Add(passkey);
-        var rehearsal = new Button { Content = "Reopen rehearsal link" };
-        rehearsal.Click += async (_, _) => await store.OpenRehearsal();
-        form.Children.Add(rehearsal);
-        ToolTipService.SetToolTip(rehearsal, "Use the full LANNETEC link delivered by email.");
-        var layout = new Grid { Padding = new(56), ColumnSpacing = 48, VerticalAlignment = VerticalAlignment.Center };
-        layout.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
-        var rightColumn = new ColumnDefinition { Width = new(470) };
-        layout.ColumnDefinitions.Add(rightColumn);
-        layout.Children.Add(artwork);
-        layout.Children.Add(form);
-        Grid.SetColumn(form, 1);
-        layout.SizeChanged += (_, e) =>
-        {
-            // Below 920 px wide, the artwork column collapses to zero and the form takes the full
-            // width. Otherwise the form keeps a fixed 470 px column.
-            bool compact = e.NewSize.Width < 920;
-            artwork.Visibility = compact ? Visibility.Collapsed : Visibility.Visible;
-            layout.ColumnDefinitions[0].Width = compact ? new(0) : new(1, GridUnitType.Star);
-            layout.ColumnDefinitions[1].Width = compact ? new(1, GridUnitType.Star) : new(470);
-        };
-        return new Border { Background = new SolidColorBrush(Colors.White), Child = layout };
+        Button button = Button(title, action, primary: false, !store.Busy);
+        button.HorizontalAlignment = HorizontalAlignment.Stretch;
+        button.MinHeight = 46;
+        button.Background = new SolidColorBrush(Colors.White);
+        var content = H();
+        content.Spacing = 10;
+        if (google) content.Children.Add(BrandImage("GoogleG", 19));
+        if (symbol is not null) content.Children.Add(new SymbolIcon(symbol.Value) { Width = 18, Height = 18 });
+        content.Children.Add(Label(title, 13, true, Ink));
+        button.Content = content;
+        AutomationProperties.SetName(button, title);
+        return button;
     }
 
     void AnimateWhileAllowed(Grid panel, Storyboard storyboard)
@@ -287,7 +177,7 @@ public sealed partial class MainWindow : Window
         };
     }
 
-    async Task CheckForNativeUpdates()
+    async Task CheckForUpdates()
     {
         // Closing the dialog cancels this token, which stops an in-flight check and keeps it from
         // writing results or errors into a closed dialog.
@@ -300,7 +190,7 @@ public sealed partial class MainWindow : Window
         };
         dialog.Closed += (_, _) => closed.Cancel();
 
-        bool storeInstallation = WindowsPackage.IsStoreInstall;
+        bool storeInstallation = WindowsPackage.HasIdentity;
         // Every architecture other than Arm64 is reported as "x64".
         string architecture = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "arm64" : "x64";
         string version = Updates.Current;

@@ -1,4 +1,4 @@
-using CastingApi;
+using static EvraNex.CastingApi;
 using EvraNex.Core;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
@@ -13,7 +13,7 @@ namespace EvraNex;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task ResolveFeedbackUncertainAsync(Operation operation)
+    private async Task Resolve(Operation operation)
     {
             // Only feedback operations have saved evaluations to match, so other kinds get an
             // empty list and only the separate-item path is usable.
@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
             }
     }
 
-    private async Task ScanAsync()
+    private async Task ScanCheckIn()
     {
             if (store.Workspace == null || store.Recording || !store.CanEdit) return;
             var context = CheckInContext.Capture(store.Workspace!, store.ProductionId, store.Date);
@@ -61,6 +61,36 @@ public sealed partial class MainWindow : Window
             DispatcherTimer watchdog = new() { Interval = TimeSpan.FromSeconds(2) };
             watchdog.Tick += (_, _) => Show();
             watchdog.Start();
+            async Task StartAsync()
+            {
+                // Each code the camera finds goes to the code box and is checked like a typed one.
+                try { await scanner.Start(preview, found => { code.Text = found; _ = Check(); }); }
+                catch (Exception ex) { if (active) message.Text = "The camera could not start: " + ex.Message + " Type or paste the code instead."; }
+            }
+            bool Check()
+            {
+                string raw = code.Text.Trim();
+                if (!active || raw.Length == 0) return false;
+                try { context.Validate(store.Workspace, store.ProductionId, store.Date); }
+                catch (Exception ex) { identity.Text = ""; message.Text = ex.Message; return false; }
+                // A desk code or a talent's phone link, resolved against this session's saved roster.
+                if (CheckInCode.Find(raw, context.ProductionId, store.People) is not { } person)
+                {
+                    identity.Text = ""; message.Text = "This code is not on this session’s roster. Check the production and date, or find the talent by name.";
+                    return false;
+                }
+                identity.Text = person.Name;
+                bool checkedIn = store.Act("checkIn", person);
+                message.Text = checkedIn ? $"Checked in at {DateTime.Now:h:mm tt} · saved on this device." : $"Not checked in · {person.Arrival}. Ask the casting team to review this arrival.";
+                return checkedIn;
+            }
+            void Show()
+            {
+                // The dialog closes as soon as the account, production or date behind it changes.
+                if (!active) return;
+                try { context.Validate(store.Workspace, store.ProductionId, store.Date); }
+                catch { dialog.Hide(); }
+            }
             try { await dialog.ShowAsync(); }
             finally
             {
@@ -102,7 +132,7 @@ public sealed partial class MainWindow : Window
             await dialog.ShowAsync();
     }
 
-    private async Task StartPublicModeAsync(string mode)
+    private async Task StartPublicDisplay(string mode)
     {
             // Every check runs before the display state is written, so a failed precondition
             // leaves the workspace unlocked.
@@ -112,11 +142,11 @@ public sealed partial class MainWindow : Window
             // Requires Windows Hello to be available, because UnlockAsync is the only exit from
             // public mode shown here.
             if (await UserConsentVerifier.CheckAvailabilityAsync() != UserConsentVerifierAvailability.Available) throw new InvalidOperationException("Set up Windows Hello before locking a public display.");
-            store.Transaction(w => w.PublicDisplay = new() { Mode = mode, StartedAt = DateTimeOffset.Now });
+            store.Transaction(w => w.PublicDisplay = new(mode, store.ProductionId, store.Date));
             Render();
     }
 
-    private async Task UnlockAsync()
+    private async Task UnlockPublicDisplay()
     {
             UserConsentVerificationResult result = await UserConsentVerifierInterop.RequestVerificationForWindowAsync(WindowNative.GetWindowHandle(this), "Return to the private Casting workspace");
             if (result != UserConsentVerificationResult.Verified) throw new InvalidOperationException("Device authentication was not completed. The public display is still locked.");

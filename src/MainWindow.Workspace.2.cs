@@ -65,6 +65,84 @@ public sealed partial class MainWindow
         page.Children.Add(Button("Open side-by-side comparison", () => Navigate("Compare"), false));
     }
 
+    Image Thumbnail(Take take)
+    {
+        var image = new Image { Width = 160, Height = 90, Stretch = Stretch.UniformToFill };
+        ShowThumbnail(image, take);
+        return image;
+    }
+
+    /// <summary>
+    /// Releases every registered player and deletes its decrypted copy.
+    /// </summary>
+    void DisposePlayers()
+    {
+        foreach (var (playback, element, source) in players)
+        {
+            element.SetMediaPlayer(null);
+            playback.Dispose();
+            try { System.IO.File.Delete(source); } catch (System.IO.IOException) { }
+        }
+        players.Clear();
+    }
+
+    /// <summary>
+    /// The full-window recording screen. updateRecording refreshes it in place while the same
+    /// owner, production and talent stay open, so the camera and a running take are never rebuilt.
+    /// </summary>
+    UIElement RecordingWorkspace()
+    {
+        var person = store.Person;
+        if (person is null)
+        {
+            var empty = V(Empty("Choose a talent to record", "Open a talent from the session roster, then record their take here."),
+                Button("Open session roster", () => Navigate("Session room"), true));
+            empty.Margin = new(30);
+            return empty;
+        }
+        var preview = new MediaPlayerElement { AreTransportControlsEnabled = false, Stretch = Stretch.Uniform, Height = 420 };
+        var elapsed = Label("Ready", 28, true);
+        var notice = Label(store.Notice, 13, false, Muted);
+        var back = Button("Back to talent", () => Navigate("Talent"));
+        var record = Button("● Record take", async () => { await camera.Start(person); updateRecording?.Invoke(); }, true, store.CanEdit);
+        var stop = Button("■ Stop and save", () => camera.Stop(), true);
+        var slates = new ToggleSwitch { Header = "Opening and closing slates", IsOn = store.IncludeRecordingSlates };
+        slates.Toggled += (_, _) => store.IncludeRecordingSlates = slates.IsOn;
+        var upload = Button("Add a take from a file…", () => UploadTakes(person), false, store.CanEdit);
+        var takes = V();
+        string Elapsed() => camera.StartedAt is { } started ? Duration((DateTimeOffset.UtcNow - started).TotalSeconds) : store.Recording ? "Saving…" : "Ready";
+        void Update()
+        {
+            bool running = camera.StartedAt is not null;
+            record.Visibility = running ? Visibility.Collapsed : Visibility.Visible;
+            stop.Visibility = running ? Visibility.Visible : Visibility.Collapsed;
+            record.IsEnabled = upload.IsEnabled = store.CanEdit && !store.Recording;
+            back.IsEnabled = slates.IsEnabled = !store.Recording;
+            elapsed.Text = Elapsed();
+            notice.Text = store.Notice;
+            takes.Children.Clear();
+            foreach (var take in store.Takes.Where(t => t.AuditionId == person.Id).Reverse())
+                takes.Children.Add(H(Thumbnail(take), V(Label($"Take {take.Number}", 15, true), Label(Duration(take.Duration), 12, false, Muted))));
+            if (takes.Children.Count == 0) takes.Children.Add(Label("No takes yet for this talent.", 13, false, Muted));
+        }
+        updateRecording = Update;
+        // The clock ticks while the screen is shown; the camera opens with the view and is
+        // released with it, though NativeCamera keeps a running take.
+        var clock = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        clock.Tick += (_, _) => elapsed.Text = Elapsed();
+        preview.Loaded += async (_, _) =>
+        {
+            clock.Start();
+            try { await camera.Enable(preview); } catch (Exception exception) { store.Fail(exception); }
+        };
+        preview.Unloaded += (_, _) => { clock.Stop(); camera.Dispose(); };
+        Update();
+        var page = V(H(back, Avatar(person, 48), V(Label(person.Name, 24, true), Label(person.Role, 14, false, Muted))),
+            Columns((V(Card(preview), Card(V(elapsed, H(record, stop), notice, slates, upload))), 2), (Card(V(Label("Takes", 19, true), takes)), 1)));
+        page.Margin = new(30);
+        return new ScrollViewer { Content = page };
+    }
+
     void Compare(StackPanel page)
     {
         // Comparison needs at least two stored takes. Fewer sends the user back to the recordings
@@ -99,10 +177,14 @@ public sealed partial class MainWindow
         double speed = 1;
         // The audio side and speed are held only in locals of this render, so they start again at
         // "Left" and 1 each time the page is rebuilt.
-        page.Children.Add(Card(ComparisonControls(() => left!, () => right!, choice => { audio = choice; }, value => { speed = value; })));
+        // Takes open muted: the chosen side is heard at the chosen speed, also a side that opens later.
+        void SetAudio(string choice) { audio = choice; if (left is not null) left.Player.IsMuted = audio != "Left"; if (right is not null) right.Player.IsMuted = audio != "Right"; }
+        void SetSpeed(double value) { speed = value; left?.SetSpeed(value); right?.SetSpeed(value); }
+        page.Children.Add(Card(ComparisonControls(() => left!, () => right!, SetAudio, SetSpeed)));
+        page.Children.Add(TakeComparison(selected[0], selected[1], store.Takes));
         page.Children.Add(Columns(
-            (Card(V(SelectPicker("Left take", selected[0], selected[1]), Player(selected[0], media => left = media))), 1),
-            (Card(V(SelectPicker("Right take", selected[1], selected[0]), Player(selected[1], media => right = media))), 1)));
+            (Card(Player(selected[0], media => { left = media; SetAudio(audio); media.SetSpeed(speed); })), 1),
+            (Card(Player(selected[1], media => { right = media; SetAudio(audio); media.SetSpeed(speed); })), 1)));
         page.Children.Add(Label("Choose either take above. Each player has its own playback and sound controls.", 12, false, Muted));
     }
 

@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             Button("Play both", () =>
             { left()?.Player.Play(); right()?.Player.Play(); }, primary: true),
             Button("Pause both", () => { left()?.Player.Pause(); right()?.Player.Pause(); }),
-            Button("Restart both", () => { left()?.Player.Restart(); right()?.Player.Restart(); }),
+            Button("Restart both", () => { left()?.Seek(0); right()?.Seek(0); left()?.Play(); right()?.Play(); }),
             Button("−5 sec", () => { left()?.Skip(-5); right()?.Skip(-5); }),
             Button("+5 sec", () => { left()?.Skip(5); right()?.Skip(5); }));
         StackPanel panel = (StackPanel)V(
@@ -148,8 +148,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 {
                     // Navigation happens only when the open left no error message, so a failed
                     // open keeps the user on the productions list.
-                    await store.OpenProduction(production.Id);
-                    if (store.Error.Length == 0) Navigate("Sessions");
+                    if (await store.OpenProduction(production.Id)) Navigate("Sessions");
                 }, primary: true));
             page.Children.Add(Card(row));
         }
@@ -261,6 +260,22 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         page.Children.Add(Card(rows));
         if (!store.CanEdit) page.Children.Add(Label("View access only. Edit Casting permission is required for room actions.", 13, false, Muted));
     }
+    /// <summary>
+    /// One roster row: who, when, the arrival, and the next room action, which needs edit rights
+    /// and a talent still on the roster.
+    /// </summary>
+    Microsoft.UI.Xaml.UIElement PersonRow(Core.Person person)
+    {
+        bool canAct = store.CanEdit && person.IsOnRoster;
+        StackPanel actions = H(Button("Open", () => { store.PersonId = person.Id; Navigate("Talent"); }),
+            Button("Check-in code", () => ShowPersonCodeAsync(person), enabled: canAct && store.Workspace?.PublicDisplay is null));
+        if (person.Next is { } next) actions.Children.Insert(0, Button(person.ActionLabel, () => store.Act(next, person), primary: true, enabled: canAct));
+        return Columns(
+            (H(Avatar(person), V(Label(person.Name, 16, true), Label(person.Role, 12, false, Muted))), 2.2),
+            (Label(Clock(person.ScheduledTime), 14), .8),
+            (person.IsOnRoster ? Badge(person.Arrival) : Badge("Not on the current roster", Muted), 1.1),
+            (actions, 2.4));
+    }
     void Talent(StackPanel page)
     {
         var person = store.Person;
@@ -331,8 +346,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             video,
             ReviewControls(() => playback),
             H(V(Label(take.TalentName, 20, true), Label($"{take.Role} · Take {take.Number} · {Duration(take.Duration)}", 12, false, Muted)),
-                Button(take.Favorite ? "★ Favorite" : "☆ Favorite", () => { _ = store.SetTakePresentation(take, favorite: !take.Favorite); }),
-                Button("Save a copy…", () => ExportSelectedTake(take))));
+                Button(take.Favorite ? "★ Favorite" : "☆ Favorite", () => store.Favorite(take.Id)),
+                Button("Save a copy…", () => ExportTake(take))));
         // Loaded can fire more than once, for example when the element is re-parented. The started
         // flag makes sure the file is opened only on the first one.
         video.Loaded += async (_, _) =>
@@ -341,7 +356,10 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             {
                 if (started) return;
                 started = true;
-                var opened = await ReviewPlayback.OpenAsync(take.FilePath);
+                // The player reads a decrypted copy; registering it in players deletes that copy.
+                var path = await store.Playback(take);
+                var opened = new ReviewPlayback(await Windows.Storage.StorageFile.GetFileFromPathAsync(path));
+                players.Add((opened, video, path));
                 // If a playback was attached while this open was pending, the newer one is kept
                 // and this one is disposed, so one element never holds two players.
                 if (playback is not null)
@@ -362,7 +380,6 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
                 }
                 // Takes start muted. The comparison audio choice decides later which side is
                 // heard.
-                playback.MarkAudioRequested();
                 playback.Player.IsMuted = true;
                 loaded?.Invoke(playback);
             }

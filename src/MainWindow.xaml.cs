@@ -1,4 +1,3 @@
-using CastingApi;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -14,64 +13,7 @@ using Windows.Graphics;
 namespace EvraNex;
 public sealed partial class MainWindow : Window
 {
-    async Task CheckForUpdates()
-    {
-        // Re-entry is blocked while a dialog is open. No check starts during a recording or while
-        // a public display is attached.
-        if (showingUpdates || store.Recording || store.Workspace?.PublicDisplay != null) return;
-        showingUpdates = true;
-        using CancellationTokenSource closed = new();
-        try
-        {
-            Version? v = typeof(App).Assembly.GetName().Version;
-            string version = $"{v?.Major}.{v?.Minor}.{v?.Build}";
-            // The build number always comes from the assembly revision. For a packaged install the
-            // package version replaces the displayed version, e.g. 2.4.1.0.
-            int build = v?.Revision ?? 0; bool storeInstallation = WindowsPackage.HasIdentity;
-            if (storeInstallation) { var p = Windows.ApplicationModel.Package.Current.Id.Version; version = $"{p.Major}.{p.Minor}.{p.Build}.{p.Revision}"; }
-            string architecture = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "arm64" : "x64";
-            var status = Label("Checking with LANNETEC…", 15, false); var notes = Label(""); var progress = new ProgressRing { IsActive = true, Width = 24, Height = 24 };
-            var again = Button("Check again", () => { }, false, true); var download = Button("Download update", () => { }, true, true); download.Visibility = Visibility.Collapsed;
-            string? release = null;
-            var panel = V(V(Label("LANNETEC Casting", 21, true), Label($"Installed {version} · build {build} · Windows {architecture} · {(storeInstallation ? "Microsoft Store" : "secure installer")}", 12, false, Muted)), H(progress, status), notes, download, again);
-            panel.MaxWidth = 500;
-            var dialog = new ContentDialog { XamlRoot = root.XamlRoot, Title = "Check for Updates", Content = panel, CloseButtonText = "Done" };
-            void Retry(object? sender = null, RoutedEventArgs? e = null) {
-                status.Text = "Checking securely…"; notes.Text=""; progress.IsActive = true; download.Visibility=Visibility.Collapsed;
-                _ = Task.Run(async () => {
-                    try {
-                        Global.ServerBase = Preferences.ServerBase; await new Control().CheckForUpdate(); var result = Control.LastUpdateCheck;
-                        // Results arrive on a thread-pool thread. They are marshalled back to the
-                        // UI thread and dropped if the dialog has already closed.
-                        DispatcherQueue.TryEnqueue(() => { if (!closed.IsCancellationRequested) ApplyCheck(result, ref release, downloadUrl: null); });
-                    } catch {
-                        DispatcherQueue.TryEnqueue(() => { if (!closed.IsCancellationRequested) { progress.IsActive=false; status.Text="LANNETEC Casting could not reach LANNETEC.\nCheck your connection and try again."; } });
-                    }
-                });
-            }
-            again.Click += Retry; download.Click += async (_,_) => {
-                if (release == null) return;
-                download.IsEnabled=false; again.IsEnabled=false; progress.IsActive=true; status.Text="Downloading securely. Your casting data stays on this device.";
-                try {
-                    // The download runs off the UI thread, and the Control instance is returned
-                    // with the result because StartUpgrade is called on it.
-                    var package = await Task.Run(async () => { var p=new Control(); return (await p.DownloadUpdate(), p); }); var result = package.Item1;
-                    // The package instance that downloaded the update also starts the upgrade. The
-                    // key is unregistered so the new instance can register it. The process exits
-                    // so the installer can replace files still in use. The two-second delay keeps
-                    // the status visible before the window disappears.
-                    if (result.Succeeded) { status.Text="Update verified. Finishing installation…"; await Task.Delay(2000); package.Item2.StartUpgrade(release); Microsoft.Windows.AppLifecycle.AppInstance.GetCurrent().UnregisterKey(); System.Environment.Exit(0); }
-                    else { progress.IsActive=false; download.IsEnabled=again.IsEnabled=true; status.Text=result.Message; }
-                } catch { progress.IsActive=false; download.IsEnabled=again.IsEnabled=true; status.Text="The update could not be applied. Your current installation remains unchanged."; }
-            };
-            dialog.Opened += (_,_) => { Global.ServerBase=Preferences.ServerBase; Retry(); };
-            dialog.Closed += (_,_) => { closed.Cancel(); showingUpdates = false; };
-            await dialog.ShowAsync();
-        }
-        finally { closed.Cancel(); showingUpdates = false; }
-    }
-
-    async Task ManageReminders()
+    async Task CheckInReminders()
     {
         if (store.Workspace == null || !store.CanEdit || store.Workspace.PublicDisplay != null) return;
         var context = CheckInContext.Capture(store.Workspace, store.ProductionId, store.Date);
@@ -111,7 +53,7 @@ public sealed partial class MainWindow : Window
         await dialog.ShowAsync();
     }
 
-    async Task ExportReport(object? sender, Microsoft.UI.Xaml.RoutedEventArgs? e)
+    async Task ExportReport()
     {
         var picker = new Windows.Storage.Pickers.FileSavePicker { SuggestedFileName = "Casting-" + store.Date };
         picker.FileTypeChoices.Add("CSV report", new List<string> { ".csv" });
@@ -127,7 +69,7 @@ public sealed partial class MainWindow : Window
         store.Notice = "Report exported"; store.Notify();
     }
 
-    async Task OpenRecording(Take take)
+    async Task ExportTake(Take take)
     {
         // Only takes in the open production can be exported. Authorize runs before any file is
         // produced.

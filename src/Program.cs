@@ -12,6 +12,15 @@ namespace EvraNex
         [STAThread]
         static void Main(string[] args)
         {
+            // The Windows App Runtime must be loaded before the first WinRT object; a failure
+            // HRESULT stops the start.
+            int loaded = Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS.NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
+            if (loaded < 0)
+            {
+                StartupDiagnostics.Begin();
+                StartupDiagnostics.Failed(System.Runtime.InteropServices.Marshal.GetExceptionForHR(loaded)!);
+                return;
+            }
             // COM wrappers must be set up before any WinRT object is created.
             WinRT.ComWrappersSupport.InitializeComWrappers();
             Microsoft.UI.Xaml.Application.Start((p) => {

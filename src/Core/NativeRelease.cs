@@ -6,7 +6,7 @@ namespace EvraNex.Core;
 public sealed record NativeRelease(int Schema,string Product,string Channel,string Platform,
     string Architecture,string Version,int Build,string Url,string Sha256,long Size,string Notes)
 {
-    public const string Base="https://downloads.vendor.example/casting/native/production/";
+    public const string Base=CastingEnvironment.UpdateBase;
     /// <summary>
     /// Each part is 0 or has no leading zero and at most six digits, so "1.02.3" fails. Only
     /// three-part versions are allowed.

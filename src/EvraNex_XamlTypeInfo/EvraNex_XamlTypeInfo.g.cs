@@ -670,4 +670,246 @@ namespace EvraNex.EvraNex_XamlTypeInfo
         }
 
     }
+
+    /// <summary>
+    /// XamlSystemBaseType describes a type from a referenced system or framework assembly.
+    /// </summary>
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2609")]
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    internal partial class XamlSystemBaseType : global::Microsoft.UI.Xaml.Markup.IXamlType
+    {
+        string _fullName;
+        global::System.Type _underlyingType;
+
+        public XamlSystemBaseType(string fullName, global::System.Type underlyingType)
+        {
+            _fullName = fullName;
+            _underlyingType = underlyingType;
+        }
+
+        public string FullName { get { return _fullName; } }
+
+        public global::System.Type UnderlyingType
+        {
+            get
+            {
+                return _underlyingType;
+            }
+        }
+
+        virtual public global::Microsoft.UI.Xaml.Markup.IXamlType BaseType { get { throw new global::System.NotImplementedException(); } }
+        virtual public global::Microsoft.UI.Xaml.Markup.IXamlType BoxedType { get { throw new global::System.NotImplementedException(); } }
+        virtual public global::Microsoft.UI.Xaml.Markup.IXamlMember ContentProperty { get { throw new global::System.NotImplementedException(); } }
+        virtual public global::Microsoft.UI.Xaml.Markup.IXamlMember GetMember(string name) { throw new global::System.NotImplementedException(); }
+        virtual public bool IsArray { get { throw new global::System.NotImplementedException(); } }
+        virtual public bool IsCollection { get { throw new global::System.NotImplementedException(); } }
+        virtual public bool IsConstructible { get { throw new global::System.NotImplementedException(); } }
+        virtual public bool IsDictionary { get { throw new global::System.NotImplementedException(); } }
+        virtual public bool IsMarkupExtension { get { throw new global::System.NotImplementedException(); } }
+        virtual public bool IsBindable { get { throw new global::System.NotImplementedException(); } }
+        virtual public global::Microsoft.UI.Xaml.Markup.IXamlType ItemType { get { throw new global::System.NotImplementedException(); } }
+        virtual public global::Microsoft.UI.Xaml.Markup.IXamlType KeyType { get { throw new global::System.NotImplementedException(); } }
+        virtual public object ActivateInstance() { throw new global::System.NotImplementedException(); }
+        virtual public void AddToMap(object instance, object key, object item) { throw new global::System.NotImplementedException(); }
+        virtual public void AddToVector(object instance, object item) { throw new global::System.NotImplementedException(); }
+        virtual public void RunInitializer() { throw new global::System.NotImplementedException(); }
+        virtual public object CreateFromString(string input) { throw new global::System.NotImplementedException(); }
+    }
+
+    internal delegate object Activator();
+    internal delegate void StaticInitializer();
+    internal delegate void AddToCollection(object instance, object item);
+    internal delegate void AddToDictionary(object instance, object key, object item);
+
+    /// <summary>
+    /// XamlUserType describes a type whose metadata this provider supplies.
+    /// </summary>
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2609")]
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    internal partial class XamlUserType : global::EvraNex.EvraNex_XamlTypeInfo.XamlSystemBaseType
+    {
+        global::EvraNex.EvraNex_XamlTypeInfo.XamlTypeInfoProvider _provider;
+        global::Microsoft.UI.Xaml.Markup.IXamlType _baseType;
+        bool _isBindable;
+        bool _isReturnTypeStub;
+        global::System.Collections.Generic.Dictionary<string, string> _memberNames;
+
+        public XamlUserType(global::EvraNex.EvraNex_XamlTypeInfo.XamlTypeInfoProvider provider, string fullName, global::System.Type fullType, global::Microsoft.UI.Xaml.Markup.IXamlType baseType)
+            :base(fullName, fullType)
+        {
+            _provider = provider;
+            _baseType = baseType;
+        }
+
+        // --- Interface methods ----
+
+        override public global::Microsoft.UI.Xaml.Markup.IXamlType BaseType { get { return _baseType; } }
+        override public global::Microsoft.UI.Xaml.Markup.IXamlType BoxedType { get { return null; } }
+        override public global::Microsoft.UI.Xaml.Markup.IXamlMember ContentProperty { get { return null; } }
+        override public bool IsArray { get { return false; } }
+        override public bool IsCollection { get { return (CollectionAdd != null); } }
+        override public bool IsConstructible { get { return (Activator != null); } }
+        override public bool IsDictionary { get { return (DictionaryAdd != null); } }
+        override public bool IsMarkupExtension { get { return false; } }
+        override public bool IsBindable { get { return _isBindable; } }
+        override public global::Microsoft.UI.Xaml.Markup.IXamlType ItemType { get { return null; } }
+        override public global::Microsoft.UI.Xaml.Markup.IXamlType KeyType { get { return null; } }
+
+        override public global::Microsoft.UI.Xaml.Markup.IXamlMember GetMember(string name)
+        {
+            if (_memberNames == null)
+            {
+                return null;
+            }
+            string longName;
+            if (_memberNames.TryGetValue(name, out longName))
+            {
+                return _provider.GetMemberByLongName(longName);
+            }
+            return null;
+        }
+
+        override public object ActivateInstance()
+        {
+            return Activator();
+        }
+
+        override public void AddToMap(object instance, object key, object item)
+        {
+            DictionaryAdd(instance, key, item);
+        }
+
+        override public void AddToVector(object instance, object item)
+        {
+            CollectionAdd(instance, item);
+        }
+
+        override public void RunInitializer()
+        {
+            StaticInitializer();
+        }
+
+        override public object CreateFromString(string input)
+        {
+            throw new global::System.ArgumentException(input, FullName);
+        }
+
+        public Activator Activator { get; set; }
+        public StaticInitializer StaticInitializer { get; set; }
+        public AddToCollection CollectionAdd { get; set; }
+        public AddToDictionary DictionaryAdd { get; set; }
+
+        public bool IsReturnTypeStub { get { return _isReturnTypeStub; } }
+        public bool IsLocalType { get { return false; } }
+
+        public void SetIsReturnTypeStub()
+        {
+            _isReturnTypeStub = true;
+        }
+
+        public void SetIsBindable()
+        {
+            _isBindable = true;
+        }
+
+        public void AddMemberName(string shortName)
+        {
+            if(_memberNames == null)
+            {
+                _memberNames =  new global::System.Collections.Generic.Dictionary<string,string>();
+            }
+            _memberNames.Add(shortName, FullName + "." + shortName);
+        }
+    }
+
+    internal delegate object Getter(object instance);
+    internal delegate void Setter(object instance, object value);
+
+    /// <summary>
+    /// XamlMember describes a property of a type this provider supplies.
+    /// </summary>
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.UI.Xaml.Markup.Compiler"," 3.0.0.2609")]
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    internal partial class XamlMember : global::Microsoft.UI.Xaml.Markup.IXamlMember
+    {
+        global::EvraNex.EvraNex_XamlTypeInfo.XamlTypeInfoProvider _provider;
+        string _name;
+        bool _isDependencyProperty;
+        bool _isReadOnly;
+        string _typeName;
+
+        public XamlMember(global::EvraNex.EvraNex_XamlTypeInfo.XamlTypeInfoProvider provider, string name, string typeName)
+        {
+            _name = name;
+            _typeName = typeName;
+            _provider = provider;
+        }
+
+        public string Name { get { return _name; } }
+
+        public global::Microsoft.UI.Xaml.Markup.IXamlType Type
+        {
+            get { return _provider.GetXamlTypeByName(_typeName); }
+        }
+
+        public global::Microsoft.UI.Xaml.Markup.IXamlType TargetType
+        {
+            get { return null; }
+        }
+
+        public bool IsAttachable { get { return false; } }
+
+        public void SetIsDependencyProperty()
+        {
+            _isDependencyProperty = true;
+        }
+
+        public bool IsDependencyProperty { get { return _isDependencyProperty; } }
+
+        public void SetIsReadOnly()
+        {
+            _isReadOnly = true;
+        }
+
+        public bool IsReadOnly { get { return _isReadOnly; } }
+
+        public Getter Getter { get; set; }
+        public object GetValue(object instance)
+        {
+            if (Getter != null)
+                return Getter(instance);
+            else
+                throw new global::System.InvalidOperationException("GetValue");
+        }
+
+        public Setter Setter { get; set; }
+        public void SetValue(object instance, object value)
+        {
+            if (Setter != null)
+                Setter(instance, value);
+            else
+                throw new global::System.InvalidOperationException("SetValue");
+        }
+    }
+}
+
+namespace WinRT.EvraNexVtableClasses
+{
+    /// <summary>
+    /// Exposes XamlMetaDataProvider to WinRT as IXamlMetadataProvider.
+    /// </summary>
+    internal sealed class EvraNex_EvraNex_XamlTypeInfo_XamlMetaDataProviderWinRTTypeDetails : global::WinRT.IWinRTExposedTypeDetails
+    {
+        public global::System.Runtime.InteropServices.ComWrappers.ComInterfaceEntry[] GetExposedInterfaces()
+        {
+            return new global::System.Runtime.InteropServices.ComWrappers.ComInterfaceEntry[]
+            {
+                new global::System.Runtime.InteropServices.ComWrappers.ComInterfaceEntry
+                {
+                    IID = global::ABI.Microsoft.UI.Xaml.Markup.IXamlMetadataProviderMethods.IID,
+                    Vtable = global::ABI.Microsoft.UI.Xaml.Markup.IXamlMetadataProviderMethods.AbiToProjectionVftablePtr
+                },
+            };
+        }
+    }
 }
