@@ -431,13 +431,14 @@ sealed class CastingStore
         catch (Exception e) { result.Text = e.Message; return new(false, people); }
         if (Rehearsal) { result.Text = "Local rehearsal · no messages are sent."; return new(false, []); }
         var failed = new List<Person>();
-        foreach (var person in people)
+        for (int i = 0; i < people.Length; i++)
         {
-            try { await Api.Request($"/session-sheets/checkin-reminder/{Uri.EscapeDataString(person.Id)}", context.ProductionId, "POST", new { email, sms }); }
+            try { await Api.Request($"/session-sheets/checkin-reminder/{Uri.EscapeDataString(people[i].Id)}", context.ProductionId, "POST", new { email, sms }); }
             catch (Exception e)
             {
-                failed.Add(person);
-                if (e is ApiException { Status: 401 or 403 }) { Fail(e); failed.AddRange(people.Except(failed)); break; }
+                failed.Add(people[i]);
+                // Lapsed access stops the run: nobody after this talent can be reached either.
+                if (e is ApiException { Status: 401 or 403 }) { Fail(e); failed.AddRange(people[(i + 1)..]); break; }
             }
         }
         result.Text = failed.Count == 0 ? $"Reminders sent to {people.Length} talent."

@@ -154,7 +154,7 @@ public sealed partial class MainWindow : Window
             signInEmail = email.Text.Trim();
             if (store.Challenge == null) await store.SignIn(signInEmail, password.Password, "");
             else await store.SignIn(signInEmail, "", code.Text);
-        }, true, false);
+        }, true, !store.Busy);
         // Recomputes the button caption from the challenge, busy and email-mode state. It is
         // called once right away and again on every input change, so the caption never lags the
         // state.
