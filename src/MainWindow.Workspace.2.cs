@@ -110,6 +110,7 @@ public sealed partial class MainWindow
         slates.Toggled += (_, _) => store.IncludeRecordingSlates = slates.IsOn;
         var upload = Button("Add a take from a file…", () => UploadTakes(person), false, store.CanEdit);
         var takes = V();
+        string shown = "";
         string Elapsed() => camera.StartedAt is { } started ? Duration((DateTimeOffset.UtcNow - started).TotalSeconds) : store.Recording ? "Saving…" : "Ready";
         void Update()
         {
@@ -120,8 +121,13 @@ public sealed partial class MainWindow
             back.IsEnabled = slates.IsEnabled = !store.Recording;
             elapsed.Text = Elapsed();
             notice.Text = store.Notice;
+            // The list and its thumbnails are rebuilt only when the talent's takes change.
+            var mine = store.Takes.Where(t => t.AuditionId == person.Id).Reverse().ToArray();
+            string ids = string.Join(",", mine.Select(t => t.Id));
+            if (ids == shown && takes.Children.Count > 0) return;
+            shown = ids;
             takes.Children.Clear();
-            foreach (var take in store.Takes.Where(t => t.AuditionId == person.Id).Reverse())
+            foreach (var take in mine)
                 takes.Children.Add(H(Thumbnail(take), V(Label($"Take {take.Number}", 15, true), Label(Duration(take.Duration), 12, false, Muted))));
             if (takes.Children.Count == 0) takes.Children.Add(Label("No takes yet for this talent.", 13, false, Muted));
         }
