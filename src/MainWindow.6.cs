@@ -139,8 +139,8 @@ public sealed partial class MainWindow : Window
             if (store.Busy || store.Syncing || store.Recording) throw new InvalidOperationException("Finish the current save before starting a public display.");
             if (store.Workspace is null || store.Day?.PreparedAt is null) throw new InvalidOperationException("Prepare this session before starting a public display.");
             store.Workspace.Authorize(store.ProductionId, mode == "kiosk");
-            // Requires Windows Hello to be available, because UnlockAsync is the only exit from
-            // public mode shown here.
+            // Requires Windows Hello to be available, because UnlockPublicDisplay is the only exit
+            // from public mode shown here.
             if (await UserConsentVerifier.CheckAvailabilityAsync() != UserConsentVerifierAvailability.Available) throw new InvalidOperationException("Set up Windows Hello before locking a public display.");
             store.Transaction(w => w.PublicDisplay = new(mode, store.ProductionId, store.Date));
             Render();

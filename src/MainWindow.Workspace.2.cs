@@ -45,7 +45,11 @@ public sealed partial class MainWindow
                         store.Fail(new InvalidOperationException("Choose up to two takes for comparison."));
                     }
                     else
+                    {
+                        // A second tick makes the two ticked takes the compared pair, the first on the left.
+                        if (store.Comparison.Count == 1) (compareLeft, compareRight) = (store.Comparison.First(), take.Id);
                         store.Comparison.Add(take.Id);
+                    }
                 }
                 else
                     store.Comparison.Remove(take.Id);

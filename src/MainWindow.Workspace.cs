@@ -199,7 +199,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
 
         // The current date is left out because it is already shown in the card above. Dates sort
         // as text, which matches date order for the yyyy-MM-dd form.
-        var days = store.Workspace.Days.Where(d => d.Date != store.Date).OrderBy(d => d.Date).ToArray();
+        var days = store.Workspace.Days.Where(d => d.ProductionId == store.ProductionId && d.Date != store.Date).OrderBy(d => d.Date).ToArray();
         if (days.Length != 0) page.Children.Add(Label("Session schedule", 20, true));
         foreach (var day in days)
         {

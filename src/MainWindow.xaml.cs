@@ -46,7 +46,8 @@ public sealed partial class MainWindow : Window
             var delivery = await store.SendCheckInReminders(context, items, email.IsChecked == true, sms.IsChecked == true, result);
             // This flag stays true after the first attempt even if later calls attempt nothing.
             attempted = attempted || delivery.Attempted;
-            sending = false; foreach (var item in boxes) item.IsEnabled = true; email.IsEnabled = sms.IsEnabled = true; Refresh();
+            // Only the talent whose delivery failed stay ticked, so a retry reminds nobody twice.
+            sending = false; foreach (var item in boxes) { item.IsEnabled = true; item.IsChecked = delivery.Failed.Any(p => p.Id == (string)item.Tag!); } email.IsEnabled = sms.IsEnabled = true; Refresh();
             // The dialog stays open when any delivery failed, so those can be retried.
             if (delivery.Failed.Length == 0) dialog.Hide();
         };
