@@ -38,7 +38,8 @@ sealed class CheckInScanner : IAsyncDisposable
         player = new() { AutoPlay = true, RealTimePlayback = true, IsMuted = true, Source = MediaSource.CreateFromMediaFrameSource(source) };
         element.SetMediaPlayer(player);
         reader = await capture.CreateFrameReaderAsync(source, "BGRA8");
-        if (stopped) return;
+        // A reader that arrives after Dispose is released here, as Dispose did not see it.
+        if (stopped) { reader.Dispose(); reader = null; return; }
         reader.FrameArrived += Frame;
         if (await reader.StartAsync() != MediaFrameReaderStartStatus.Success)
             throw new InvalidOperationException("The camera is unavailable. Finish recording before scanning.");

@@ -209,7 +209,7 @@ public sealed partial class MainWindow : Window
         // Layout by width. At 940 or more, the artwork sits in column 0 beside the 470-wide form.
         // From 680 to 939 it spans both columns behind the form. Below 680 it is collapsed so the
         // form gets the whole window.
-        layout.SizeChanged += (_, e) => { Grid.SetColumn(artwork, e.NewSize.Width >= 940 ? 0 : 1); Grid.SetColumnSpan(artwork, e.NewSize.Width >= 940 ? 1 : 2); artwork.Visibility = e.NewSize.Width >= 680 ? Visibility.Visible : Visibility.Collapsed; };
+        layout.SizeChanged += (_, e) => { Grid.SetColumn(artwork, 0); Grid.SetColumnSpan(artwork, e.NewSize.Width >= 940 ? 1 : 2); artwork.Visibility = e.NewSize.Width >= 680 ? Visibility.Visible : Visibility.Collapsed; };
         var scroll = new ScrollViewer { Content = panel, VerticalContentAlignment = VerticalAlignment.Center, HorizontalContentAlignment = HorizontalAlignment.Stretch, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, Background = new SolidColorBrush(Color.FromArgb(255, 250, 249, 246)) };
         // The scroll viewer is added after the artwork, so when the artwork spans both columns the
         // form is drawn on top of it.

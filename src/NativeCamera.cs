@@ -15,13 +15,15 @@ sealed class NativeCamera(CastingStore store, DispatcherQueue dispatcher) : IDis
     CastingStore store = store; DispatcherQueue dispatcher = dispatcher;
     MediaCapture? capture; MediaPlayer? preview; (Take Take, string Root)? active; readonly SemaphoreSlim captureLock = new(1, 1);
     DispatcherQueueTimer? diskTimer;
+    bool disposeAfterTake;
     public DateTimeOffset? StartedAt { get; private set; }
     public bool Ready => capture is not null;
 
     public async Task Enable(MediaPlayerElement element)
     {
-        // A second Enable reuses the open device and only reattaches the existing preview player.
-        if (capture is not null) { element.SetMediaPlayer(preview); return; }
+        // A second Enable reuses the open device, cancels a release waiting on the take, and only
+        // reattaches the existing preview player.
+        if (capture is not null) { disposeAfterTake = false; element.SetMediaPlayer(preview); return; }
         var c = new MediaCapture();
         try
         {
@@ -71,7 +73,7 @@ sealed class NativeCamera(CastingStore store, DispatcherQueue dispatcher) : IDis
                 diskTimer.Start();
                 store.Notice = "Recording locally · keep the app open until the take is saved";
             }
-            catch { store.Recording = false; active = null; throw; }
+            catch { store.Recording = false; active = null; if (disposeAfterTake) Dispose(); throw; }
         }
         finally { captureLock.Release(); }
     }
@@ -114,13 +116,16 @@ sealed class NativeCamera(CastingStore store, DispatcherQueue dispatcher) : IDis
             // Persistence is awaited before the slot is released: a new clip
             // can never overtake the one whose storage handle is draining.
             await store.FinishCapture(item.Take, item.Root, interrupted);
+            // A Dispose that came during the take releases the device now that it is saved.
+            if (disposeAfterTake) Dispose();
         }
         finally { captureLock.Release(); }
     }
     public void Dispose()
     {
-        // While a take is recording, the device and timer are left running.
-        if (store.Recording) return; // never drop a take by navigating away
+        // While a take is recording, the device and timer are left running until Stop saves it.
+        disposeAfterTake = store.Recording;
+        if (disposeAfterTake) return; // never drop a take by navigating away
         diskTimer?.Stop(); preview?.Dispose(); preview = null; capture?.Dispose(); capture = null;
     }
 

@@ -67,7 +67,7 @@ internal static class RecordingSlates
         // same time never share temporary files.
         string stem = Path.Combine(Path.GetDirectoryName(output)!, "playback-slate-" + Guid.NewGuid());
         string intro = stem + "-intro.png", outro = stem + "-outro.png";
-        bool finished = false;
+        bool finished = false, created = false;
         try
         {
             await Task.Run(() =>
@@ -91,9 +91,10 @@ internal static class RecordingSlates
                 await Windows.Storage.StorageFile.GetFileFromPathAsync(outro), TimeSpan.FromSeconds(Seconds)));
             var folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(output)!);
             // FailIfExists stops the render from overwriting an existing file, and the cleanup
-            // below only ever deletes an output this call did not finish.
+            // below only ever deletes an output this call created and did not finish.
             Windows.Storage.StorageFile file = await folder.CreateFileAsync(
                 Path.GetFileName(output), Windows.Storage.CreationCollisionOption.FailIfExists);
+            created = true;
             // This is intentionally long relative to the source, but still has
             // a hard ceiling so a failed renderer cannot become an infinite wait.
             TimeSpan sourceDuration = main.OriginalDuration;
@@ -112,8 +113,8 @@ internal static class RecordingSlates
             foreach (string temporary in new[] { intro, outro })
                 if (File.Exists(temporary)) File.Delete(temporary);
             // The temporary cards are removed in every case, but a partly written output is
-            // removed only when the render failed or threw.
-            if (!finished && File.Exists(output)) File.Delete(output);
+            // removed only when this call created it and the render failed or threw.
+            if (created && !finished && File.Exists(output)) File.Delete(output);
         }
     }
 

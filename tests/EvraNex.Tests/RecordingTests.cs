@@ -109,4 +109,14 @@ public class RecordingTests : IDisposable
         Assert.True(sent.Bytes.AsSpan().IndexOf(video) > 0);
         Assert.Empty(Directory.GetFiles(vault.Root, "upload-*"));
     }
+
+    [Fact]
+    public async Task SlateRenderKeepsAnOutputItDidNotWrite()
+    {
+        string output = Path.Combine(root, "earlier.mp4");
+        File.WriteAllText(output, "earlier take");
+        var take = new Take { TalentName = "Ada", Role = "Lead", Number = 1, Slate = new("Show", "Org", "", "", null) };
+        await Assert.ThrowsAnyAsync<Exception>(() => RecordingSlates.Render(Path.Combine(root, "missing.mp4"), take, output, []));
+        Assert.Equal("earlier take", File.ReadAllText(output));
+    }
 }
