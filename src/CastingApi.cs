@@ -205,9 +205,8 @@ internal sealed partial class CastingApi
         catch (ApiException e) when (e.Status is 400 or 403 or 404) { if (!visible) return null; }
         if (!visible) return null;
         if (epoch != Epoch) throw new InvalidOperationException("The signed-in account changed.");
-        var item = new Production(id, Node.Text(row, "name"), Node.Text(row["organization"], "name"), canEdit);
         // A logo failure yields null and never rejects the production.
-        item = item with { OrganizationLogo = await Photo(Node.Text(row["organization"], "logo"), id) };
+        var item = new Production(id, Node.Text(row, "name"), Node.Text(row["organization"], "name"), canEdit) { OrganizationLogo = await Photo(Node.Text(row["organization"], "logo"), id) };
         if (epoch != Epoch) throw new InvalidOperationException("The signed-in account changed.");
         return item;
     }
@@ -263,8 +262,7 @@ internal sealed partial class CastingApi
     public async Task<PreparedSession?> Prepare(string production, string date, Vault? vault, List<Take> existingTakes, Action<string> progress)
     {
         // Only yyyy-MM-dd is accepted. For example, 2024-3-5 is rejected.
-        var parsedDate = DateOnly.TryParseExact(date, "yyyy-MM-dd", out _);
-        if (!parsedDate) throw new InvalidDataException("Choose a valid session date.");
+        if (!DateOnly.TryParseExact(date, "yyyy-MM-dd", out _)) throw new InvalidDataException("Choose a valid session date.");
         var roster = await Request($"/session-sheets/by-date/{date}", production);
         if (roster["auditions"] is not JsonArray) throw new InvalidDataException("LANNETEC did not return a session roster.");
         var day = new SessionDay { ProductionId = production, Date = date };

@@ -569,10 +569,7 @@ sealed class CastingStore
         // refreshingAttendance stops ticks from overlapping when one takes longer than the refresh
         // interval.
         if (Workspace == null || Rehearsal || Busy || Syncing || Recording || PauseSync || refreshingAttendance) return;
-        {
-            var day = Day;
-            if (day == null || day.PreparedAt == null) return;
-        }
+        if (Day?.PreparedAt == null) return;
         refreshingAttendance = true;
         try
         {
@@ -681,7 +678,7 @@ sealed class CastingStore
             var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
             // The clone keeps the caller's take unchanged, because the slate branch changes the
             // duration and the file name.
-            var take = Json.Clone(capture); double duration = await NativeMedia.VideoDuration(file); take.Duration = duration;
+            var take = Json.Clone(capture); take.Duration = await NativeMedia.VideoDuration(file);
             string savedPath = path;
             if (take.Slate != null)
             {

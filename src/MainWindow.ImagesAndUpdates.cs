@@ -193,8 +193,6 @@ public sealed partial class MainWindow : Window
         bool storeInstallation = WindowsPackage.HasIdentity;
         // Every architecture other than Arm64 is reported as "x64".
         string architecture = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "arm64" : "x64";
-        string version = Updates.Current;
-        int build = Updates.CurrentNumber;
         NativeRelease? release = null;
         var progress = new ProgressRing { IsActive = true };
         var status = Label("", 14, true);
@@ -238,7 +236,7 @@ public sealed partial class MainWindow : Window
                 }
                 // A positive result means the published release is newer, zero means it is the
                 // same, and a negative result means the installed build is newer.
-                int comparison = available.Compare(version, build);
+                int comparison = available.Compare(Updates.Current, Updates.CurrentNumber);
                 if (comparison > 0)
                 {
                     release = available;

@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         accountButton.Visibility = signOut.Visibility;
         accountButton.IsEnabled = !store.Recording;
         accountButton.Content = store.Workspace is { } workspace
-            ? H(Portrait(workspace.Profile.PhotoData, (workspace.Profile.FirstName.FirstOrDefault().ToString() + workspace.Profile.LastName.FirstOrDefault()), workspace.Profile.Name, 32),
+            ? H(Portrait(workspace.Profile.PhotoData, workspace.Profile.FirstName.FirstOrDefault().ToString() + workspace.Profile.LastName.FirstOrDefault(), workspace.Profile.Name, 32),
                 Label(workspace.Profile.Name, 13, bold: true))
             : null;
         footer.Text = store.Workspace?.PublicDisplay is null ? store.Notice : "LANNETEC Casting · public display";
@@ -232,14 +232,14 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         {
             try
             {
-                using var stream = System.IO.File.OpenRead(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", $"{name}.png")).AsRandomAccessStream();
+                using var stream = File.OpenRead(Path.Combine(AppContext.BaseDirectory, "Assets", $"{name}.png")).AsRandomAccessStream();
                 var decoder = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream);
                 if (decoder.PixelWidth > 0 && decoder.PixelHeight > 0)
                 {
                     // Pixels are scaled by 96/180 to get layout units, with a floor of 1; for
                     // example a 360 px wide file becomes 192 units.
-                    image.Width = Math.Max(1, System.Math.Round(decoder.PixelWidth * 96 / 180d));
-                    image.Height = Math.Max(1, System.Math.Round(decoder.PixelHeight * 96 / 180d));
+                    image.Width = Math.Max(1, Math.Round(decoder.PixelWidth * 96 / 180d));
+                    image.Height = Math.Max(1, Math.Round(decoder.PixelHeight * 96 / 180d));
                 }
                 // The decoder read from the stream, so it is rewound before the bitmap reads the
                 // same stream.

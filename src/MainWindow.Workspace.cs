@@ -39,7 +39,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             Button("Restart both", () => { left()?.Seek(0); right()?.Seek(0); left()?.Play(); right()?.Play(); }),
             Button("−5 sec", () => { left()?.Skip(-5); right()?.Skip(-5); }),
             Button("+5 sec", () => { left()?.Skip(5); right()?.Skip(5); }));
-        StackPanel panel = (StackPanel)V(
+        StackPanel panel = V(
             H(Label("Review together", 19, true), audio, speed),
             actions,
             Label("Line up each player’s starting point, then play both. Each take keeps its own timeline.",
@@ -309,10 +309,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         ComboBox recommendation = new() { Header = "Local shortlist", ItemsSource = new[] { "Consider", "Callback", "Hold", "Pass" }, SelectedItem = draft.Recommendation, MinWidth = 200 };
         recommendation.SelectionChanged += (_, _) => draft.Recommendation = recommendation.SelectedItem as string;
         CheckBox[] tags = new[] { "Great delivery", "Strong presence", "Natural timing" }.Select(t =>
-        {
-            CheckBox checkBox = new() { Content = t, IsChecked = draft.Strengths.Contains(t) };
-            return checkBox;
-        }).ToArray();
+            new CheckBox { Content = t, IsChecked = draft.Strengths.Contains(t) }).ToArray();
         // Each click rewrites the whole strengths list from the checked boxes, so the order always
         // follows the tag list and no tag appears twice.
         foreach (var tag in tags) tag.Click += (_, _) => draft.Strengths = [.. tags.Where(t => t.IsChecked == true).Select(t => (string)t.Content)];
@@ -342,7 +339,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         ReviewPlayback? playback = null;
         MediaPlayerElement video = new() { Height = 320, AreTransportControlsEnabled = true, AutoPlay = false };
         bool started = false;
-        var panel = (StackPanel)V(
+        var panel = V(
             video,
             ReviewControls(() => playback),
             H(V(Label(take.TalentName, 20, true), Label($"{take.Role} · Take {take.Number} · {Duration(take.Duration)}", 12, false, Muted)),

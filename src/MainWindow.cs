@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
   ReaderContext? readerContext;
   string? compareLeft, compareRight;
   string signInEmail = "";
-  bool useEmail, showingUpdates;
+  bool useEmail;
 
   public MainWindow()
   {

@@ -12,7 +12,6 @@ namespace EvraNex;
 
 sealed class NativeCamera(CastingStore store, DispatcherQueue dispatcher) : IDisposable
 {
-    CastingStore store = store; DispatcherQueue dispatcher = dispatcher;
     MediaCapture? capture; MediaPlayer? preview; (Take Take, string Root)? active; readonly SemaphoreSlim captureLock = new(1, 1);
     DispatcherQueueTimer? diskTimer;
     bool disposeAfterTake;

@@ -78,16 +78,14 @@ internal static class RecordingSlates
                 Card(take, true, outro, logo);
             });
             var composition = new Windows.Media.Editing.MediaComposition();
-            IList<Windows.Media.Editing.MediaClip> clips = composition.Clips;
-            clips.Add(await Windows.Media.Editing.MediaClip.CreateFromImageFileAsync(
+            composition.Clips.Add(await Windows.Media.Editing.MediaClip.CreateFromImageFileAsync(
                 await Windows.Storage.StorageFile.GetFileFromPathAsync(intro), TimeSpan.FromSeconds(Seconds)));
             Windows.Media.Editing.MediaClip main = await Windows.Media.Editing.MediaClip.CreateFromFileAsync(
                 await Windows.Storage.StorageFile.GetFileFromPathAsync(source));
             // Clip order sets playback order: the intro card, then the take, then the closing
             // card, each card lasting Seconds.
             composition.Clips.Add(main);
-            clips = composition.Clips;
-            clips.Add(await Windows.Media.Editing.MediaClip.CreateFromImageFileAsync(
+            composition.Clips.Add(await Windows.Media.Editing.MediaClip.CreateFromImageFileAsync(
                 await Windows.Storage.StorageFile.GetFileFromPathAsync(outro), TimeSpan.FromSeconds(Seconds)));
             var folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(output)!);
             // FailIfExists stops the render from overwriting an existing file, and the cleanup
@@ -97,9 +95,8 @@ internal static class RecordingSlates
             created = true;
             // This is intentionally long relative to the source, but still has
             // a hard ceiling so a failed renderer cannot become an infinite wait.
-            TimeSpan sourceDuration = main.OriginalDuration;
             using var timeout = new CancellationTokenSource(
-                TimeSpan.FromSeconds(Math.Clamp(sourceDuration.TotalSeconds * 5, 60, 3600)));
+                TimeSpan.FromSeconds(Math.Clamp(main.OriginalDuration.TotalSeconds * 5, 60, 3600)));
             Windows.Media.Transcoding.TranscodeFailureReason result =
                 await composition.RenderToFileAsync(file, Windows.Media.Editing.MediaTrimmingPreference.Precise,
                     Windows.Media.MediaProperties.MediaEncodingProfile.CreateMp4(

@@ -21,7 +21,7 @@ internal static class Secrets
         // A missing file returns null rather than throwing, and OpenVault relies on this to detect
         // a first use.
         return !File.Exists(path) ? null
-            : (await new DataProtectionProvider().UnprotectAsync((File.ReadAllBytes(path)).AsBuffer())).ToArray();
+            : (await new DataProtectionProvider().UnprotectAsync(File.ReadAllBytes(path).AsBuffer())).ToArray();
     }
     // The caller can reject its captured account before the protected value is written.
     public static async Task Write(string name, byte[] value, Func<bool> canCommit = null)

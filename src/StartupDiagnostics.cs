@@ -22,7 +22,7 @@ internal static class StartupDiagnostics
             // files exist.
             if (File.Exists(LogPath) && new FileInfo(LogPath).Length > 262144)
                 File.Move(LogPath, LogPath + ".previous", overwrite: true);
-            Step($"Casting startup ({System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture})");
+            Step($"Casting startup ({RuntimeInformation.ProcessArchitecture})");
         }
         catch { }
     }
