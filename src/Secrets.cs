@@ -9,7 +9,7 @@ using EvraNex.Core;
 namespace EvraNex;
 internal static class Secrets
 {
-    internal static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LANNETEC Casting Workspace");
+    internal static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), CastingEnvironment.StorageFolder);
     /// <summary>
     /// The file name comes from a hash of the name, so any name maps to one fixed file, and the
     /// folder is created on each use.

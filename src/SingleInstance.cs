@@ -17,7 +17,7 @@ internal sealed class SingleInstance : IDisposable
     /// The mutex and the pipe share this name, so each Windows user gets one instance. The user
     /// name goes through the hash rather than appearing in the name.
     /// </summary>
-    private readonly string name = "LANNETEC.Casting.Production." +
+    private readonly string name = CastingEnvironment.InstancePrefix +
         Vault.Hash(Environment.UserName)[..20];
     private readonly CancellationTokenSource stop = new();
     private Mutex? mutex;

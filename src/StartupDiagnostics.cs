@@ -10,7 +10,7 @@ internal static class StartupDiagnostics
 {
     private static readonly string LogPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "LANNETEC Casting Workspace", "Diagnostics", "last-launch.log");
+        Core.CastingEnvironment.StorageFolder, "Diagnostics", "last-launch.log");
 
     public static void Begin()
     {

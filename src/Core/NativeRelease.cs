@@ -19,7 +19,7 @@ public sealed record NativeRelease(int Schema,string Product,string Channel,stri
         var release=JsonSerializer.Deserialize<NativeRelease>(bytes,new JsonSerializerOptions{PropertyNameCaseInsensitive=true})??throw new InvalidDataException("Missing update information.");
         VersionNumber(release.Version);
         var extension=platform=="macos"?"zip":"exe";
-        var expectedFile="LANNETEC-Casting-"+release.Version+"-build"+release.Build+"-"+platform+"-"+architecture+"."+extension;
+        var expectedFile=CastingEnvironment.UpdatePrefix+release.Version+"-build"+release.Build+"-"+platform+"-"+architecture+"."+extension;
         // Every field must match the requested platform and architecture. The URL must equal the
         // exact expected path, e.g. Base +
         // "windows-x64/LANNETEC-Casting-1.2.3-build45-windows-x64.exe".
