@@ -199,8 +199,8 @@ internal sealed partial class CastingApi
             await Request($"/session-sheets/dates", id);
             visible = true;
             var personal = await Request($"/role-permissions/user-permissions?productionId={Uri.EscapeDataString(id)}", id);
-            string[] owner = ["ADMIN", "SUPER_ADMIN"];
-            canEdit = owner.Contains(Node.Text(personal, "role")) || Node.Rows(personal["productionPermissions"]).Any(x => x.GetValue<string>() == "CAN_EDIT_CASTING");
+            string[] adminRoles = ["ADMIN", "SUPER_ADMIN"];
+            canEdit = adminRoles.Contains(Node.Text(personal, "role")) || Node.Rows(personal["productionPermissions"]).Any(x => x.GetValue<string>() == "CAN_EDIT_CASTING");
         }
         catch (ApiException e) when (e.Status is 400 or 403 or 404) { if (!visible) return null; }
         if (!visible) return null;

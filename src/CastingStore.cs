@@ -110,10 +110,10 @@ sealed class CastingStore
             Workspace = saved; Vault = vault; Api.Owner = owner;
             ProductionId = saved.Productions.FirstOrDefault()?.Id ?? "";
             Date = saved.Days.FirstOrDefault(d => d.ProductionId == ProductionId)?.Date ?? Workspace.DateKey;
-            if (saved.PublicDisplay is { } restoredEvent)
+            if (saved.PublicDisplay is { } restored)
             {
-                ProductionId = restoredEvent.ProductionId;
-                Date = restoredEvent.Date;
+                ProductionId = restored.ProductionId;
+                Date = restored.Date;
             }
             CleanPlayback();
             Notice = Rehearsal ? "Local rehearsal · fictional data · nothing is sent to LANNETEC" : "Opened the saved workspace. Connect when you are ready to sync.";

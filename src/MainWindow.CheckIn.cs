@@ -57,9 +57,9 @@ public sealed partial class MainWindow : Window
             // Start is deferred until the dialog is open, and the task is kept so the cleanup can
             // wait on it.
             dialog.Opened += async (_, _) => starting = StartAsync();
-            // Calls Show every two seconds while the scan dialog is open.
+            // Calls CloseIfChanged every two seconds while the scan dialog is open.
             DispatcherTimer watchdog = new() { Interval = TimeSpan.FromSeconds(2) };
-            watchdog.Tick += (_, _) => Show();
+            watchdog.Tick += (_, _) => CloseIfChanged();
             watchdog.Start();
             async Task StartAsync()
             {
@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
                 message.Text = checkedIn ? $"Checked in at {DateTime.Now:h:mm tt} · saved on this device." : $"Not checked in · {person.Arrival}. Ask the casting team to review this arrival.";
                 return checkedIn;
             }
-            void Show()
+            void CloseIfChanged()
             {
                 // The dialog closes as soon as the account, production or date behind it changes.
                 if (!active) return;
@@ -110,15 +110,15 @@ public sealed partial class MainWindow : Window
             // Not shown for people off the roster, for read-only sessions, or while a public
             // display is locked.
             if (store.Workspace == null || !store.CanEdit || !person.IsOnRoster || store.Workspace.PublicDisplay != null) return;
-            string? lannetecPhone = CheckInCode.Phone(person);
+            string? phoneLink = CheckInCode.Phone(person);
             // A phone link is used when the person has one, otherwise a desk code built from
             // production and person ids, which scans offline.
-            string raw = lannetecPhone ?? CheckInCode.Desk(store.ProductionId, person.Id);
+            string raw = phoneLink ?? CheckInCode.Desk(store.ProductionId, person.Id);
             Image image = new() { Source = CastingQrImage.Make(raw), Width = 250, Height = 250 };
-            string purpose = lannetecPhone == null
+            string purpose = phoneLink == null
                 ? "Show this code at the Casting desk. Staff can scan it offline."
                 : "Scan with a phone to open personal check-in, or show it at the Casting desk. Phone check-in needs a connection.";
-            ContentDialog dialog = new() { XamlRoot = root.XamlRoot, Title = person.Name, Content = V(image, Label(purpose, 14, false, Muted)), PrimaryButtonText = lannetecPhone == null ? "Copy desk code" : "Copy check-in link", CloseButtonText = "Done" };
+            ContentDialog dialog = new() { XamlRoot = root.XamlRoot, Title = person.Name, Content = V(image, Label(purpose, 14, false, Muted)), PrimaryButtonText = phoneLink == null ? "Copy desk code" : "Copy check-in link", CloseButtonText = "Done" };
             dialog.PrimaryButtonClick += (_, e) =>
             {
                 // Cancelling keeps the dialog open after copying, so the button can change to

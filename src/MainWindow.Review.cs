@@ -201,7 +201,7 @@ public sealed partial class MainWindow
     void Selects(StackPanel page)
     {
         var shortlist = V(Label("Your shortlist", 23, true));
-        int shorts = 0;
+        int shortlisted = 0;
         foreach (var person in store.People)
         {
             var latest = store.Workspace.Evaluations.LastOrDefault(e => e.ProductionId == store.ProductionId && e.AuditionId == person.Id);
@@ -211,10 +211,10 @@ public sealed partial class MainWindow
             if (latest is not null && (latest.Rating >= 4 || latest.Recommendation is "Callback" or "Hold"))
             {
                 shortlist.Children.Add(PersonRow(person));
-                shorts++;
+                shortlisted++;
             }
         }
-        if (shorts == 0)
+        if (shortlisted == 0)
             shortlist.Children.Add(Empty("Standout performances live here", "Save an evaluation with four or five stars, Callback, or Hold. These choices remain local to this device."));
         page.Children.Add(Card(shortlist));
 
@@ -261,7 +261,7 @@ public sealed partial class MainWindow
     void Sync(StackPanel page)
     {
         // Without a loaded workspace the sync page renders nothing.
-        if (store.Workspace is not { } station) return;
+        if (store.Workspace is not { } workspace) return;
         var pause = new ToggleSwitch { Header = "Pause sync", IsOn = store.PauseSync };
         pause.Toggled += delegate { store.PauseSync = pause.IsOn; };
         page.Children.Add(Card(H(
@@ -276,7 +276,7 @@ public sealed partial class MainWindow
         {
             // The talent is looked up across every day of the operation's production. If no person
             // matches, the row falls back to "Talent".
-            var person = station.Days.Where(d => d.ProductionId == op.ProductionId).SelectMany(d => d.People).FirstOrDefault(p => p.Id == op.AuditionId);
+            var person = workspace.Days.Where(d => d.ProductionId == op.ProductionId).SelectMany(d => d.People).FirstOrDefault(p => p.Id == op.AuditionId);
             // An unknown operation kind is shown by its raw name, so new kinds still appear in the
             // list.
             string label = new Dictionary<string, string> { ["checkIn"] = "Check-in", ["start"] = "Start audition", ["done"] = "Finish audition", ["signOut"] = "Sign out", ["noShow"] = "No-show", ["feedback"] = "Evaluation", ["take"] = "Recording" }.GetValueOrDefault(op.Kind, op.Kind);
@@ -289,7 +289,7 @@ public sealed partial class MainWindow
                 row.Children.Add(Button("Resolve…", () => Resolve(op), false, !store.Syncing));
             activity.Children.Add(Card(row));
         }
-        if (station.Operations.Count == 0)
+        if (workspace.Operations.Count == 0)
             activity.Children.Add(Empty("Nothing waiting to sync", "Check-ins, evaluations, and takes appear here as soon as they are saved."));
         page.Children.Add(activity);
         page.Children.Add(Label("LANNETEC can refuse old attendance events or changed permissions. Refused items stay here for review. Keep Casting open until syncing finishes.", 12, false, Muted));

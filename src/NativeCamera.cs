@@ -12,7 +12,7 @@ namespace EvraNex;
 
 sealed class NativeCamera(CastingStore store, DispatcherQueue dispatcher) : IDisposable
 {
-    MediaCapture? capture; MediaPlayer? preview; (Take Take, string Root)? active; readonly SemaphoreSlim captureLock = new(1, 1);
+    MediaCapture? capture; MediaPlayer? preview; (Take Take, string Path)? active; readonly SemaphoreSlim captureLock = new(1, 1);
     DispatcherQueueTimer? diskTimer;
     bool disposeAfterTake;
     public DateTimeOffset? StartedAt { get; private set; }
@@ -57,10 +57,10 @@ sealed class NativeCamera(CastingStore store, DispatcherQueue dispatcher) : IDis
             try
             {
                 // The UI thread never waits for device I/O or disk flush.
-                var folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(active.Value.Root)!);
+                var folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(active.Value.Path)!);
                 // FailIfExists never overwrites an existing file; a collision throws and the catch
                 // below resets the recording state.
-                var file = await folder.CreateFileAsync(Path.GetFileName(active.Value.Root), Windows.Storage.CreationCollisionOption.FailIfExists);
+                var file = await folder.CreateFileAsync(Path.GetFileName(active.Value.Path), Windows.Storage.CreationCollisionOption.FailIfExists);
                 await capture.StartRecordToStorageFileAsync(MediaEncodingProfile.CreateMp4(VideoEncodingQuality.HD1080p), file);
                 StartedAt = DateTimeOffset.UtcNow;
                 diskTimer ??= dispatcher.CreateTimer();
@@ -89,7 +89,7 @@ sealed class NativeCamera(CastingStore store, DispatcherQueue dispatcher) : IDis
         {
             // The floor is 256L * 1024 * 1024 = 268,435,456 bytes (256 MiB), checked every 3
             // seconds on the drive that holds the take's file.
-            if (new DriveInfo(Path.GetPathRoot(active.Value.Root)!).AvailableFreeSpace < 256L * 1024 * 1024)
+            if (new DriveInfo(Path.GetPathRoot(active.Value.Path)!).AvailableFreeSpace < 256L * 1024 * 1024)
             {
                 sender.Stop();
                 store.Fail(new IOException("Recording stopped to preserve disk space. Saving the captured take."));
@@ -114,7 +114,7 @@ sealed class NativeCamera(CastingStore store, DispatcherQueue dispatcher) : IDis
             catch (Exception exception) { interrupted = true; store.Fail(exception); }
             // Persistence is awaited before the slot is released: a new clip
             // can never overtake the one whose storage handle is draining.
-            await store.FinishCapture(item.Take, item.Root, interrupted);
+            await store.FinishCapture(item.Take, item.Path, interrupted);
             // A Dispose that came during the take releases the device now that it is saved.
             if (disposeAfterTake) Dispose();
         }
